@@ -113,6 +113,7 @@ namespace UserImportSuite.Tests
         public void LogLinesReachTheFileOnlyOnFlush()
         {
             var name = "test-" + Guid.NewGuid().ToString("N") + ".log";
+            Trace.AutoFlush = false;
             Logging.SetLogFileName(name);
             Logging.SetTraceLevel(TraceLevel.Info);
             var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SolarWinds", name);

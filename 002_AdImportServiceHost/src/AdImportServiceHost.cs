@@ -1,4 +1,6 @@
 using System;
+using System.Configuration;
+using System.Diagnostics;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.ServiceProcess;
@@ -24,6 +26,7 @@ namespace AdImportServiceHost
 
             // Initialize the logging
             Logging.SetLogFileName("AdImportServiceHost.log");
+            Logging.SetTraceLevel((TraceLevel)Enum.Parse(typeof(TraceLevel), ConfigurationManager.AppSettings["TraceLevel"] ?? "Off"));
         }
 
         protected override void OnStart(string[] args)
