@@ -1,6 +1,9 @@
 // Stand-in helper: where the stand-ins in stubs/ keep their state. Not part of any Windows API.
 using System;
 using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.NetworkInformation;
 using System.Reflection;
 
 namespace StandIn
@@ -21,6 +24,23 @@ namespace StandIn
                 Directory.CreateDirectory(folder);
                 return folder;
             }
+        }
+
+        /// <summary>
+        /// The hosts the stand-ins serve: this machine by loopback, name or one of its addresses.
+        /// </summary>
+        public static bool IsThisMachine(string host)
+        {
+            host = host.Trim('[', ']');
+            var machine = Dns.GetHostName();
+            if (host.Equals("localhost", StringComparison.OrdinalIgnoreCase) || host.Equals(machine, StringComparison.OrdinalIgnoreCase)
+                || host.StartsWith(machine + ".", StringComparison.OrdinalIgnoreCase))
+                return true;
+            IPAddress address;
+            if (!IPAddress.TryParse(host, out address))
+                return false;
+            return IPAddress.IsLoopback(address) || NetworkInterface.GetAllNetworkInterfaces()
+                .SelectMany(n => n.GetIPProperties().UnicastAddresses).Any(u => u.Address.Equals(address));
         }
 
         public static string File(string name)

@@ -5,8 +5,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.NetworkInformation;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Xml.Linq;
@@ -76,20 +74,10 @@ namespace StandIn
         {
             if (string.IsNullOrEmpty(host))
                 return true;
-            host = host.Trim('[', ']');
             var domain = DomainName(doc);
-            var machine = Dns.GetHostName();
-            if (host.Equals("localhost", StringComparison.OrdinalIgnoreCase)
-                || host.Equals(domain, StringComparison.OrdinalIgnoreCase)
+            return host.Equals(domain, StringComparison.OrdinalIgnoreCase)
                 || host.Equals(domain.Split('.')[0], StringComparison.OrdinalIgnoreCase)
-                || host.Equals(machine, StringComparison.OrdinalIgnoreCase)
-                || host.Equals(machine + "." + domain, StringComparison.OrdinalIgnoreCase))
-                return true;
-            IPAddress address;
-            if (!IPAddress.TryParse(host, out address))
-                return false;
-            return IPAddress.IsLoopback(address) || NetworkInterface.GetAllNetworkInterfaces()
-                .SelectMany(n => n.GetIPProperties().UnicastAddresses).Any(u => u.Address.Equals(address));
+                || StandInData.IsThisMachine(host);
         }
 
         public static void CheckServer(XDocument doc, string host)
