@@ -2,6 +2,7 @@ using System.Linq;
 using System.ServiceModel;
 using ADImportServiceLib;
 using ADImportServiceLib.Data;
+using UserImportTool.AdImportService;
 using Xunit;
 
 namespace UserImportSuite.Tests
@@ -15,8 +16,7 @@ namespace UserImportSuite.Tests
             var binding = new NetTcpBinding(SecurityMode.None);
             using (new ServiceHostProcess())
             {
-                var factory = new ChannelFactory<IAdImportService>(binding, "net.tcp://127.0.0.1:" + ServiceHostProcess.Port + "/AdImportService");
-                var client = factory.CreateChannel();
+                var client = new AdImportServiceClient(binding, new EndpointAddress("net.tcp://127.0.0.1:" + ServiceHostProcess.Port + "/AdImportService"));
                 client.Initialize();
 
                 Assert.True(client.Ping());
@@ -27,13 +27,13 @@ namespace UserImportSuite.Tests
                 Assert.Equal("The following properties can't be set: Hold", client.CreateMailbox(user));
                 client.CreateAdAccount(new UserData { AccountName = "remote", Password = "Secret#1", OrganizationalUnit = Sample.Users });
                 Assert.Equal("remote", new System.DirectoryServices.DirectoryEntry("LDAP://CN=remote," + Sample.Users).Properties["sAMAccountName"].Value);
-                factory.Close();
+                client.Close();
             }
             using (new ServiceHostProcess())
             {
-                var factory = new ChannelFactory<IAdImportService>(binding, "net.tcp://127.0.0.1:" + ServiceHostProcess.Port + "/AdImportService");
-                Assert.True(factory.CreateChannel().Ping());
-                factory.Close();
+                var client = new AdImportServiceClient(binding, new EndpointAddress("net.tcp://127.0.0.1:" + ServiceHostProcess.Port + "/AdImportService"));
+                Assert.True(client.Ping());
+                client.Close();
             }
         }
     }

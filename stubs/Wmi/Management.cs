@@ -104,7 +104,8 @@ namespace System.Management
             var match = Regex.Match(_query.QueryString, @"^select \* from (\w+)(?: where (\w+) = '((?:\\.|[^'])*)')?$", RegexOptions.IgnoreCase);
             var value = Regex.Unescape(match.Groups[3].Value);
             var rows = WmiStore.Load().Root.Elements(match.Groups[1].Value)
-                .Where(r => !match.Groups[2].Success || string.Equals((string)r.Attribute(match.Groups[2].Value), value, StringComparison.OrdinalIgnoreCase))
+                .Where(r => !match.Groups[2].Success || r.Attributes().Any(a => string.Equals(a.Name.LocalName, match.Groups[2].Value, StringComparison.OrdinalIgnoreCase)
+                    && string.Equals(a.Value, value, StringComparison.OrdinalIgnoreCase)))
                 .Select(r => new ManagementObject(match.Groups[1].Value, (string)r.Attribute("Name")))
                 .ToList();
             return new ManagementObjectCollection(rows);
