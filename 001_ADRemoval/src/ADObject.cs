@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.DirectoryServices;
-using ADRemoval.Dialogs;
 using System.Runtime.InteropServices;
 using System.ComponentModel;
 
@@ -69,7 +68,7 @@ namespace ADRemoval
         /// Runs one search against one controller; callers share objectCollection and syncObj
         /// across controllers so results for the same display name can be merged.
         /// </summary>
-        public void GetItemsWithNotification(DirectoryEntry root, Dictionary<String, DirectoryEntry> connectedServers, List<AdObject> objectCollection, Action<AdObject, bool, List<DomainController>> notifyAddItems, object syncObj)
+        public void GetItemsWithNotification(DirectoryEntry root, Dictionary<String, DirectoryEntry> connectedServers, List<AdObject> objectCollection, Action<AdObject, bool, List<DomainControllerWrapper>> notifyAddItems, object syncObj)
         {
             try
             {

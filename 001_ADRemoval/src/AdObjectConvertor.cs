@@ -32,9 +32,10 @@ namespace ADRemoval
         ActiveDs.IADsLargeInteger largeInteger;
         try {
           largeInteger = (ActiveDs.IADsLargeInteger)obj;
-          // Combines two 32-bit halves. For example, HighPart 1 and LowPart 5 give 4294967301.
+          // Combines two 32-bit halves, the low one unsigned. For example, HighPart 1 and LowPart 5
+          // give 4294967301.
           Int64 result = largeInteger.HighPart * (long)Math.Pow(2, 32);
-          result += largeInteger.LowPart;
+          result += (uint)largeInteger.LowPart;
           return result;
         } catch (InvalidCastException ex) {
           Logger.Log.Debug("Cast exception", ex);
