@@ -5,6 +5,8 @@ using System.Linq;
 using System.Net;
 using System.Net.NetworkInformation;
 using System.Reflection;
+using System.Threading;
+using System.Xml.Linq;
 
 namespace StandIn
 {
@@ -41,6 +43,42 @@ namespace StandIn
                 return false;
             return IPAddress.IsLoopback(address) || NetworkInterface.GetAllNetworkInterfaces()
                 .SelectMany(n => n.GetIPProperties().UnicastAddresses).Any(u => u.Address.Equals(address));
+        }
+
+        private static readonly object Gate = new object();
+
+        /// <summary>
+        /// Reads a data file afresh on every call, so several processes share one state; a file
+        /// being written by another process is retried.
+        /// </summary>
+        public static XDocument Load(string name)
+        {
+            var path = File(name);
+            for (var attempt = 0; ; attempt++)
+            {
+                try
+                {
+                    lock (Gate)
+                        return XDocument.Load(path);
+                }
+                catch (IOException)
+                {
+                    if (attempt > 20) throw;
+                    Thread.Sleep(50);
+                }
+            }
+        }
+
+        public static void Save(string name, XDocument doc)
+        {
+            var path = File(name);
+            lock (Gate)
+            {
+                var temp = path + "." + Guid.NewGuid().ToString("N");
+                doc.Save(temp);
+                System.IO.File.Copy(temp, path, true);
+                System.IO.File.Delete(temp);
+            }
         }
 
         public static string File(string name)

@@ -3,10 +3,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading;
 using System.Xml.Linq;
 
 namespace StandIn
@@ -24,36 +22,14 @@ namespace StandIn
         public const int BadAttribute = unchecked((int)0x8007200A);
         public const int BadSyntax = unchecked((int)0x8007200B);
 
-        private static readonly object Gate = new object();
-
         public static XDocument Load()
         {
-            var path = StandInData.File("directory.xml");
-            for (var attempt = 0; ; attempt++)
-            {
-                try
-                {
-                    lock (Gate)
-                        return XDocument.Load(path);
-                }
-                catch (IOException)
-                {
-                    if (attempt > 20) throw;
-                    Thread.Sleep(50);
-                }
-            }
+            return StandInData.Load("directory.xml");
         }
 
         public static void Save(XDocument doc)
         {
-            var path = StandInData.File("directory.xml");
-            lock (Gate)
-            {
-                var temp = path + "." + Guid.NewGuid().ToString("N");
-                doc.Save(temp);
-                File.Copy(temp, path, true);
-                File.Delete(temp);
-            }
+            StandInData.Save("directory.xml", doc);
         }
 
         public static string DomainName(XDocument doc)

@@ -4,47 +4,23 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.IO;
 using System.Linq;
 using System.Management.Automation;
 using System.Security;
-using System.Threading;
 using System.Xml.Linq;
 
 namespace StandIn
 {
     internal static class ExchangeStore
     {
-        private static readonly object Gate = new object();
-
         public static XDocument Load()
         {
-            var path = StandInData.File("exchange.xml");
-            for (var attempt = 0; ; attempt++)
-            {
-                try
-                {
-                    lock (Gate)
-                        return XDocument.Load(path);
-                }
-                catch (IOException)
-                {
-                    if (attempt > 20) throw;
-                    Thread.Sleep(50);
-                }
-            }
+            return StandInData.Load("exchange.xml");
         }
 
         public static void Save(XDocument doc)
         {
-            var path = StandInData.File("exchange.xml");
-            lock (Gate)
-            {
-                var temp = path + "." + Guid.NewGuid().ToString("N");
-                doc.Save(temp);
-                File.Copy(temp, path, true);
-                File.Delete(temp);
-            }
+            StandInData.Save("exchange.xml", doc);
         }
     }
 

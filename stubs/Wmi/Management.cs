@@ -263,12 +263,12 @@ namespace StandIn
     {
         public static XDocument Load()
         {
-            return XDocument.Load(StandInData.File("wmi.xml"));
+            return StandInData.Load("wmi.xml");
         }
 
         public static void Save(XDocument doc)
         {
-            doc.Save(StandInData.File("wmi.xml"));
+            StandInData.Save("wmi.xml", doc);
         }
 
         public static XElement Row(XDocument doc, string className, string name)
