@@ -103,7 +103,7 @@ namespace UserImportSuite.Tests
             Assert.False(MSIInstaller.InstallService("none.msi", Tool.Admin("127.0.0.1"), "{0}", "AdImportService", "setup.log", (s, m) => { }, out message));
             Assert.Equal("The service AdImportService is not installed on 127.0.0.1.", message);
 
-            Assert.False(MSIInstaller.InstallService("none.msi", Tool.Admin("192.0.2.1"), "{0}", "AdImportService", "setup.log", (s, m) => { }, out message));
+            Assert.False(MSIInstaller.InstallService("none.msi", Tool.Admin("unreachable.invalid"), "{0}", "AdImportService", "setup.log", (s, m) => { }, out message));
             Assert.Equal("The RPC server is unavailable.", message);
         }
 
