@@ -51,33 +51,20 @@ namespace UserImportSuite.Tests
         }
 
         /// <summary>
-        /// The users of a parsed file as MainWindow builds them after the default mapping: the
-        /// mandatory columns fill the account, the others become properties named by the server
-        /// property's shown name (its Value) and mapped to its name.
+        /// The users of a parsed file as MainWindow builds them after the default mapping: each
+        /// column named like a mandatory field or a server property's shown name (its Value).
         /// </summary>
         public static List<UserData> Users(ParsedResult parsed, List<ADImportServiceLib.Exchange.PropertiesDataContainer> properties, bool adOnly, string organizationalUnit, string database)
         {
+            var mandatory = adOnly ? MandatoryFieldsHelper.ADMandatoryFields : MandatoryFieldsHelper.ExchangeMandatoryFields;
+            var columns = mandatory.Select(m => new UserProperty { Name = m, MappedName = m })
+                .Concat(properties.Where(p => !mandatory.Contains(p.Name)).Select(p => new UserProperty { Name = p.Value, MappedName = p.Name, Type = p.Type }))
+                .Where(c => parsed[0].Contains(c.Name)).ToList();
             var users = new List<UserData>();
             for (int row = 1; row < parsed.RowsCount; row++)
             {
-                Func<string, string> value = name => parsed[row, Array.IndexOf(parsed[0], name)];
-                var user = new UserData { OrganizationalUnit = organizationalUnit, DatabaseName = database, Password = value("Password") };
-                if (adOnly)
-                {
-                    user.AccountName = user.UserLogonName = value("sAMAccountName");
-                }
-                else
-                {
-                    user.AccountName = value("Name");
-                    user.UserLogonName = value("SamAccountName");
-                    user.Alias = value("Alias");
-                    user.FirstName = value("FirstName");
-                    user.LastName = value("LastName");
-                }
-                var mandatory = adOnly ? MandatoryFieldsHelper.ADMandatoryFields : MandatoryFieldsHelper.ExchangeMandatoryFields;
-                foreach (var property in properties.Where(p => !mandatory.Contains(p.Name) && parsed[0].Contains(p.Value)))
-                    user.UserProperties.Add(new UserProperty { Name = property.Value, MappedName = property.Name, Value = value(property.Value), Type = property.Type });
-                users.Add(user);
+                var values = columns.Select(c => new UserProperty { Name = c.Name, MappedName = c.MappedName, Type = c.Type, Value = parsed[row, Array.IndexOf(parsed[0], c.Name)] }).ToList();
+                users.Add(MandatoryFieldsHelper.ToUserData(values, adOnly, organizationalUnit, database));
             }
             return users;
         }

@@ -190,38 +190,13 @@ namespace UserImportTool
         }
 
         /// <summary>
-        /// The mandatory values fill the account; every other value that is set becomes a
-        /// property named by its shown name and mapped to the server's name.
+        /// The user's values, named by their server property, with the OU and database chosen.
         /// </summary>
         private UserData ToUserData(UserDataUIObject user, bool adOnly)
         {
-            Func<string, string> value = name => user.Atrributes.Where(a => a.CommandParameterName == name).Select(a => a.AttribueValue).FirstOrDefault();
             var database = cbDatabase.SelectedItem as MailboxDatabase;
-            var data = new UserData
-            {
-                OrganizationalUnit = tbOu.Text,
-                DatabaseName = adOnly || database == null ? null : database.GetFullName(),
-                Password = value("Password")
-            };
-            if (adOnly)
-            {
-                data.AccountName = data.UserLogonName = value("sAMAccountName");
-            }
-            else
-            {
-                data.AccountName = value("Name");
-                data.UserLogonName = value("SamAccountName");
-                data.Alias = value("Alias");
-                data.FirstName = value("FirstName");
-                data.Initials = value("Initials");
-                data.LastName = value("LastName");
-            }
-            var mandatory = adOnly ? MandatoryFieldsHelper.ADMandatoryFields : MandatoryFieldsHelper.ExchangeMandatoryFields;
-            foreach (var attribute in user.Atrributes.Where(a => !mandatory.Contains(a.CommandParameterName) && !string.IsNullOrEmpty(a.AttribueValue)))
-            {
-                data.UserProperties.Add(new UserProperty { Name = attribute.Description, MappedName = attribute.CommandParameterName, Value = attribute.AttribueValue, Type = attribute.Type });
-            }
-            return data;
+            var values = user.Atrributes.Select(a => new UserProperty { Name = a.Description, MappedName = a.CommandParameterName, Value = a.AttribueValue, Type = a.Type }).ToList();
+            return MandatoryFieldsHelper.ToUserData(values, adOnly, tbOu.Text, adOnly || database == null ? null : database.GetFullName());
         }
 
         private void LogLevel_Click(object sender, RoutedEventArgs e)
