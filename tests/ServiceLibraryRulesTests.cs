@@ -116,16 +116,17 @@ namespace UserImportSuite.Tests
             Trace.AutoFlush = false;
             Logging.SetLogFileName(name);
             Logging.SetTraceLevel(TraceLevel.Info);
-            var file = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SolarWinds", name);
+            var dataFolder = Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData);
+            Func<string[]> find = () => Directory.GetDirectories(dataFolder).Select(d => Path.Combine(d, name)).Where(File.Exists).ToArray();
             try
             {
                 new Logging().Info("Test", "hello {0}", 1);
                 new Logging().Debug("Test", "hidden");
-                Assert.False(File.Exists(file));
+                Assert.Empty(find());
 
                 Logging.Flush();
 
-                var text = File.ReadAllText(file);
+                var text = File.ReadAllText(Assert.Single(find()));
                 Assert.Contains("INFO  Test hello 1\r\n", text);
                 Assert.DoesNotContain("hidden", text);
             }
