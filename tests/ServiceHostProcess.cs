@@ -1,7 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
-using System.Net.Sockets;
+using System.Linq;
 using System.Threading;
 
 namespace UserImportSuite.Tests
@@ -28,19 +28,19 @@ namespace UserImportSuite.Tests
             WaitForPort(false);
         }
 
+        /// <summary>
+        /// Reads the listening sockets instead of connecting: Mono's net.tcp listener stops
+        /// answering after a connection that closes before its preamble.
+        /// </summary>
         private static void WaitForPort(bool open)
         {
+            var local = ":" + Port.ToString("X4");
             for (var i = 0; i < 100; i++)
             {
-                try
-                {
-                    using (new TcpClient("127.0.0.1", Port))
-                        if (open) return;
-                }
-                catch (SocketException)
-                {
-                    if (!open) return;
-                }
+                var listening = new[] { "/proc/net/tcp", "/proc/net/tcp6" }.SelectMany(File.ReadLines)
+                    .Select(line => line.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries))
+                    .Any(fields => fields.Length > 3 && fields[1].EndsWith(local) && fields[3] == "0A");
+                if (listening == open) return;
                 Thread.Sleep(200);
             }
             throw new TimeoutException("The service host did not " + (open ? "open" : "close") + " port " + Port);
