@@ -23,8 +23,6 @@ namespace UserImportTool
     /// </summary>
     public partial class MainWindow : Window
     {
-        private const string NewsUrl = "http://www.valtemex.com/products/";
-
         private readonly UserImportController _controller;
         private Thread _worker;
 
@@ -54,11 +52,11 @@ namespace UserImportTool
 
         private void UpdateProgress(ImportProcessStatus status, string message)
         {
-            Dispatcher.BeginInvoke((Action)(() =>
+            this.BeginInvoke(() =>
             {
                 taskProgress.Status = (TaskProcessStatus)status;
                 taskProgress.TaskDescription = message;
-            }));
+            });
         }
 
         /// <summary>
@@ -124,14 +122,14 @@ namespace UserImportTool
                 var properties = _controller.ImportUsersPreload(fileName, adOnly, ShowAppliedCredentials, out databases, out organizationalUnit, out parsed);
                 if (properties != null)
                 {
-                    Dispatcher.BeginInvoke((Action)(() => ShowProperties(properties, parsed, databases, organizationalUnit, adOnly)));
+                    this.BeginInvoke(() => ShowProperties(properties, parsed, databases, organizationalUnit, adOnly));
                 }
             });
         }
 
         private void ShowAppliedCredentials(CredentialsInfo credentials)
         {
-            Dispatcher.BeginInvoke((Action)(() => Title = App.ApplicationName + " - " + credentials.FullLogin + " @ " + credentials.Hostname));
+            this.BeginInvoke(() => Title = App.ApplicationName + " - " + credentials.FullLogin + " @ " + credentials.Hostname);
         }
 
         private void Cancel_Click(object sender, RoutedEventArgs e)
@@ -218,7 +216,7 @@ namespace UserImportTool
             var descriptor = tab == null ? null : tab.Tag as TabItemDescriptor;
             if (e.Source == tabs && descriptor != null && descriptor.IsDynamic)
             {
-                webContent.LoadUrl(NewsUrl);
+                webContent.LoadUrl(WebBug.ProductSite);
             }
         }
 

@@ -8,7 +8,7 @@ namespace UserImportTool
     /// </summary>
     public static class WebBug
     {
-        private const string ProductSite = "http://www.valtemex.com/products/";
+        public const string ProductSite = "http://www.valtemex.com/products/";
 
         public static readonly Dictionary<string, string> ShareItems = new Dictionary<string, string>
         {

@@ -11,8 +11,6 @@ namespace System.DirectoryServices.ActiveDirectory
 {
     public enum DirectoryContextType
     {
-        Domain = 0,
-        Forest = 1,
         DirectoryServer = 2
     }
 
@@ -20,13 +18,10 @@ namespace System.DirectoryServices.ActiveDirectory
     {
         public DirectoryContext(DirectoryContextType contextType, string name, string username, string password)
         {
-            ContextType = contextType;
             Name = name;
             UserName = username;
             Password = password;
         }
-
-        public DirectoryContextType ContextType { get; private set; }
 
         public string Name { get; private set; }
 
