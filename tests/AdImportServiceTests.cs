@@ -82,6 +82,35 @@ namespace UserImportSuite.Tests
                     a => (string)a.Attribute("name") == "member" && a.Value == "CN=jdoe,OU=Staff," + Sample.DomainDn);
         }
 
+        [Fact]
+        public void CreateAdAccountDisablesAUserWhosePasswordIsRefused()
+        {
+            var user = new UserData { AccountName = "nopass", Password = string.Empty, OrganizationalUnit = Sample.Users };
+
+            Assert.Throws<System.Runtime.InteropServices.COMException>(() => _service.CreateAdAccount(user));
+
+            var entry = new DirectoryEntry("LDAP://CN=nopass," + Sample.Users);
+            Assert.Equal(0x2, (int)entry.Properties["userAccountControl"].Value & 0x2);
+        }
+
+        [Fact]
+        public void CreateAdAccountGoesOnAfterAPropertyFails()
+        {
+            var helper = new ADImportServiceLib.ActiveDirectory.AdHelper();
+            helper.EnumerateADproperties("localhost", Sample.Admin, Sample.Password);
+            var user = new UserData { AccountName = "kim", Password = "Secret#1", OrganizationalUnit = Sample.Users };
+            user.UserProperties.Add(new UserProperty { Name = "Logon-Count", MappedName = "logonCount", Value = "many", Type = "Int" });
+            user.UserProperties.Add(new UserProperty { Name = "Title", MappedName = "title", Value = "Engineer" });
+            user.UserProperties.Add(new UserProperty { Name = "Is-Member-Of-DL", MappedName = "memberof", Value = "Domain Users" });
+            string message;
+
+            helper.CreateAdAccount(user, out message);
+
+            Assert.Equal("User:kim Properties:Logon-Count", message);
+            Assert.Equal("Engineer", new DirectoryEntry("LDAP://CN=kim," + Sample.Users).Properties["title"].Value);
+            Assert.Single(Sample.Data("directory.xml").Root.Elements("entry"), e => ((string)e.Attribute("dn")).StartsWith("CN=kim,"));
+        }
+
         private static long ADRemovalLargeInteger(object value)
         {
             var large = (ActiveDs.IADsLargeInteger)value;

@@ -52,6 +52,7 @@ namespace UserImportSuite.Tests
             Assert.Equal("Microsoft.Exchange.Data.MultiValuedProperty", new PropertiesDataContainer { Type = "Microsoft.Exchange.Data.MultiValuedProperty`1[[System.String]] Languages {get;set;}" }.Type);
             Assert.Equal("Microsoft.Exchange.Data.EnhancedTimeSpan", new PropertiesDataContainer { Type = "microsoft.exchange.data.enhancedtimespan X {get;set;}" }.Type);
             Assert.Equal("bool", new PropertiesDataContainer { Type = "bool" }.Type);
+            Assert.Equal("Microsoft.Exchange.Data.NetID", new PropertiesDataContainer { Type = "Microsoft.Exchange.Data.NetID NetID {get;set;}" }.Type);
         }
 
         [Fact]
@@ -66,6 +67,8 @@ namespace UserImportSuite.Tests
             Assert.Equal(string.Empty, database.Server);
             Assert.Equal(@"EX01\SG1\DB1", database.GetFullName());
             Assert.Equal(@"EX01\SG1\", new MailboxDatabase { Server = "EX01", StorageGroup = "SG1" }.GetFullName());
+            result.Properties.Remove("Server");
+            Assert.Equal(@"EX01\SG1\DB1", new MailboxDatabase(result).GetFullName());
         }
 
         [Fact]
@@ -89,7 +92,7 @@ namespace UserImportSuite.Tests
                 var members = executor.RunCommand(command).ToList();
 
                 Assert.Contains(members, m => (string)m.Properties["Name"] == "Office");
-                Assert.Equal(new[] { "Name", "MemberType", "Definition" }, command.ResultPropertiesToLoad);
+                Assert.Empty(command.ResultPropertiesToLoad);
             }
         }
 
@@ -105,6 +108,8 @@ namespace UserImportSuite.Tests
 
                 var error = Assert.Throws<InvalidDataException>(() => executor.RunCommand(failing));
                 Assert.Contains("nobody", error.Message);
+                Assert.Equal(2, executor.RunCommand(new PsCommand("Get-MailboxDatabase")).Count());
+                Assert.ThrowsAny<Exception>(() => executor.RunCommand(new PsCommand("Get-Nothing")));
                 Assert.Equal(2, executor.RunCommand(new PsCommand("Get-MailboxDatabase")).Count());
             }
         }
@@ -129,6 +134,10 @@ namespace UserImportSuite.Tests
                 var text = File.ReadAllText(Assert.Single(find()));
                 Assert.Contains("INFO  Test hello 1\r\n", text);
                 Assert.DoesNotContain("hidden", text);
+
+                new Logging().Info("Test", "before the next file");
+                Logging.SetLogFileName("next-" + name);
+                Assert.Contains("before the next file", File.ReadAllText(Assert.Single(find())));
             }
             finally
             {

@@ -5,7 +5,7 @@ using System.IO;
 namespace ADImportServiceLib {
     /// <summary>
     /// Write only buffers. Nothing reaches the file until OnTimerTick runs, which here happens
-    /// through Flush.
+    /// through Flush or Close.
     /// </summary>
     internal class BufferedTextWriterTraceListener : TraceListener {
         private readonly object _bufferLock = new object();
@@ -114,6 +114,7 @@ namespace ADImportServiceLib {
         ///
         ///<filterpriority>2</filterpriority>
         public override void Close() {
+            this.OnTimerTick(null);
             base.Close();
         }
     }

@@ -70,10 +70,11 @@ namespace ADImportServiceLib
 				{
 					Directory.CreateDirectory(path);
 				}
-				// The old listener is removed before the new one is added so that no line is
-				// written to two files.
+				// The old listener is closed, writing what it holds, and removed before the new one
+				// is added so that no line is written to two files.
 				if (_listener != null)
 				{
+				    _listener.Close();
 				    Trace.Listeners.Remove(_listener);
 				}
 			    _listener = new BufferedTextWriterTraceListener(logDir);

@@ -59,6 +59,14 @@ namespace System.DirectoryServices
 
         public string Username { get; set; }
 
+        /// <summary>
+        /// The relative name, e.g. "CN=jdoe".
+        /// </summary>
+        public string Name
+        {
+            get { return _dn.Split(',')[0]; }
+        }
+
         internal string Dn { get { return _dn; } }
 
         internal bool IsRootDse { get { return "RootDSE".Equals(_dn, StringComparison.OrdinalIgnoreCase); } }
@@ -167,7 +175,8 @@ namespace System.DirectoryServices
         }
 
         /// <summary>
-        /// Only "SetPassword" is served; it takes effect at once, as in ADSI.
+        /// Only "SetPassword" is served; it takes effect at once, as in ADSI. The domain's policy
+        /// refuses an empty password.
         /// </summary>
         public object Invoke(string methodName, params object[] args)
         {
@@ -177,6 +186,8 @@ namespace System.DirectoryServices
             var entry = DirectoryStore.Find(doc, _dn);
             if (entry == null)
                 throw new COMException("There is no such object on the server.", DirectoryStore.NoSuchObject);
+            if (string.IsNullOrEmpty((string)args[0]))
+                throw new COMException("The password does not meet the password policy requirements.", DirectoryStore.PasswordPolicy);
             entry.SetAttributeValue("password", (string)args[0]);
             DirectoryStore.Save(doc);
             return null;
@@ -207,6 +218,16 @@ namespace System.DirectoryServices
         {
             _parent.Bind();
             return _parent.Related(name + "," + _parent.Dn, schemaClassName);
+        }
+
+        /// <summary>
+        /// An existing child; a missing one fails as the server does.
+        /// </summary>
+        public DirectoryEntry Find(string name, string schemaClassName)
+        {
+            var child = _parent.Related(name + "," + _parent.Dn, null);
+            child.Bind();
+            return child;
         }
     }
 

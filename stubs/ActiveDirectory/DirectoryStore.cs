@@ -21,6 +21,7 @@ namespace StandIn
         public const int AlreadyExists = unchecked((int)0x80071392);
         public const int BadAttribute = unchecked((int)0x8007200A);
         public const int BadSyntax = unchecked((int)0x8007200B);
+        public const int PasswordPolicy = unchecked((int)0x800708C5);
 
         public static XDocument Load()
         {

@@ -156,9 +156,12 @@ namespace ADImportServiceLib.ActiveDirectory
 			}
 			catch (Exception excep)
 			{
-				// A password failure is only logged; the account stays enabled and the remaining
-				// steps still run.
+				// An account whose password could not be set is disabled again, so it can't be used
+				// without one, and the failure goes to the caller.
 				_log.Error(string.Format("The password can not be set for user {0}", userData.AccountName), excep);
+				user.Properties["userAccountControl"].Value = (int)user.Properties["userAccountControl"].Value | ACCOUNTDISABLE;
+				user.CommitChanges();
+				throw;
 			}
 
 			// set properties
@@ -447,7 +450,10 @@ namespace ADImportServiceLib.ActiveDirectory
 						{
 							try
 							{
-								AddUserToGroup(user, group, domain, ou.Username);
+								if (!AddUserToGroup(user, group, domain, ou.Username))
+								{
+									wrongProps.Add(item.Name);
+								}
 							}
 							catch (Exception exc)
 							{
@@ -477,21 +483,9 @@ namespace ADImportServiceLib.ActiveDirectory
 				}
 				catch (Exception exc)
 				{
-					if (userData.UserProperties.Any(itemT => item.MappedName == "cn"))
-					{
-
-						var userProperty = userData.UserProperties.Where(itemT => item.MappedName == "cn").FirstOrDefault();
-						if (userProperty != null)
-						{
-							var cn = userProperty.Value;
-							user = ou.Children.Add("CN=" + cn, "user");
-							userData.UserProperties.Remove(userProperty);
-						}
-					}
-					else
-					{
-						user = ou.Children.Add("CN=" + userData.AccountName, "user");
-					}
+					// The failed value stays in the entry's cache, so the created user is bound
+					// again before the next property is written.
+					user = ou.Children.Find(user.Name, "user");
 					// Each failed property name is collected and reported once in the message,
 					// e.g. "User:jdoe Properties:title, mobile".
 					wrongProps.Add(item.Name);

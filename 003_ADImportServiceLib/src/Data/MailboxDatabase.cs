@@ -16,8 +16,8 @@ namespace ADImportServiceLib.Data {
 
         /// <summary>
         /// Only keys that are present and non-null are read. Server is cleared when the storage
-        /// group already contains it, or when there is no storage group, so the full name never
-        /// lists the server twice.
+        /// group already contains it, when there is no server, or when there is no storage group,
+        /// so the full name never lists the server twice.
         /// </summary>
         public MailboxDatabase(PsResult pso) {
             if (pso.Properties.ContainsKey("Name") && pso.Properties["Name"] != null)
@@ -26,7 +26,7 @@ namespace ADImportServiceLib.Data {
                 this.Server = pso.Properties["Server"].ToString();
             if (pso.Properties.ContainsKey("StorageGroup") && pso.Properties["StorageGroup"] != null) {
                 this.StorageGroup = pso.Properties["StorageGroup"].ToString();
-                if (this.StorageGroup.Contains(this.Server)) 
+                if (this.Server == null || this.StorageGroup.Contains(this.Server)) 
                     this.Server = string.Empty;
             } else 
                 this.Server = string.Empty;

@@ -78,7 +78,6 @@ namespace ADImportServiceLib.Data
         [DataMember]
         private List<UserProperty> _userProperties;
 
-        [DataMember]
         public List<UserProperty> UserProperties
         {
             get

@@ -136,7 +136,18 @@ namespace ADImportServiceLib.PsWrapper
 
             _log.Debug("LocalPsExecutor-RunCommand", "Invoking");
 
-            Collection<PSObject> result = Pipeline.Invoke();
+            Collection<PSObject> result;
+            try
+            {
+                result = Pipeline.Invoke();
+            }
+            catch
+            {
+                // A terminating error leaves the pipeline spent; the next RunCommand creates a new one.
+                Pipeline.Dispose();
+                Pipeline = null;
+                throw;
+            }
 
 		    // Any non-terminating error fails the whole call, even if some results came back.
 		    if (Pipeline.Error != null && Pipeline.Error.Count > 0)
@@ -174,11 +185,11 @@ namespace ADImportServiceLib.PsWrapper
         {
         	_log.Debug("LocalPsExecutor-CreateResult", "Creating result object");
 
-        	// An empty list is filled with this object's property names, which changes the
-        	// caller's PsCommand list, so later objects use the first object's names.
+        	// An empty list stands for all of this object's properties; the caller's list stays
+        	// empty.
         	if (propertiesToGet.Count == 0)
             {
-				propertiesToGet.AddRange(psObject.Properties.Select(property => property.Name));
+				propertiesToGet = psObject.Properties.Select(property => property.Name).ToList();
             }
 
             var result = new PsResult();
