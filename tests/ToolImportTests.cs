@@ -91,6 +91,15 @@ namespace UserImportSuite.Tests
             var mailboxes = Sample.Data("exchange.xml").Root.Elements("mailbox").Select(m => m.Elements("value").ToDictionary(v => (string)v.Attribute("name"), v => v.Value)).ToList();
             Assert.Contains(mailboxes, m => m["UserPrincipalName"] == "carl@example.local" && m["Office"] == "North");
             Assert.Contains(mailboxes, m => m["UserPrincipalName"] == "dana@example.local" && m["DisplayName"] == "Dana Jones");
+
+            var more = Tool.Users(new DataParser().ParseData(Tool.UsersFile(".csv", "Name,Alias,SamAccountName,Password", "Eli Park,eli,eli,Secret#1", "Fay Lin,fay,fay,Secret#1")), properties, false, ou, "No Such Database");
+            more[1].DatabaseName = databases[0].GetFullName();
+            // A service client left by an earlier job is dropped: the local import must not need one.
+            try { controller.GetServiceClient().Abort(); } catch (System.Exception) { }
+            controller.ImportUsers(false, more);
+
+            Assert.StartsWith("Could not create the following users: Eli Park[", Tool.Last);
+            Assert.Contains(Sample.Data("exchange.xml").Root.Elements("mailbox"), m => m.Elements("value").Any(v => (string)v.Attribute("name") == "Alias" && v.Value == "fay"));
         }
 
         [Fact]

@@ -45,9 +45,9 @@ namespace UserImportSuite.Tests
             Assert.Equal(new[] { "He said \"it's\"", "Renamed" }, MappingManager.LoadMaps(true).Select(m => m.Name));
 
             MappingManager.RemoveMap(second);
-            MappingManager.RemoveMapByName("Renamed");
+            MappingManager.RemoveMapByName("Renamed", true);
             Assert.Empty(MappingManager.LoadMaps(true));
-            Assert.Throws<Exception>(() => MappingManager.RemoveMapByName("Renamed"));
+            Assert.Throws<Exception>(() => MappingManager.RemoveMapByName("Renamed", true));
         }
 
         [Fact]
@@ -55,6 +55,7 @@ namespace UserImportSuite.Tests
         {
             MappingManager.SaveMap(Map("Same", true, "Title"), true);
             MappingManager.SaveMap(Map("Same", true, "Department"), true);
+            MappingManager.SaveMap(Map("Same", false, "Office"), false);
 
             Assert.Equal("Department", MappingManager.LoadMaps(true).Single().MappingData.Single().Description);
         }

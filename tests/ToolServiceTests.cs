@@ -123,7 +123,12 @@ namespace UserImportSuite.Tests
             using (var controller = new RemoteServiceController("127.0.0.1", Sample.Admin, Sample.Password, "AdImportService"))
                 Assert.Equal(ReturnValue.Success, controller.StartService());
             using (var controller = new RemoteServiceController("127.0.0.1", Sample.Admin, Sample.Password, "AdImportService"))
+            {
                 Assert.Equal(ReturnValue.ServiceAlreadyRunning, controller.StartService());
+                SetService(null);
+                controller.Refresh("127.0.0.1", Sample.Admin, Sample.Password, "AdImportService");
+                Assert.False(controller.IsServiceInstalled);
+            }
         }
     }
 }

@@ -140,6 +140,7 @@ namespace ADRemoval
       }
       catch (Exception ex)
       {
+        result = false;
         message = ex.Message;
         Logger.Log.Error("Exporting process faled", ex);
       }

@@ -323,22 +323,27 @@ namespace UserImportTool
         void CurrentDomain_UnhandledException(object sender, UnhandledExceptionEventArgs e)
         {
             Exception ex = e.ExceptionObject as Exception;
-            ShowUnhandledException(ex);
-
-            // The dialog has already been shown, but when the runtime is terminating, the error is
-            // also logged and the user is told the app will close.
-            if (e.IsTerminating)
+            // The exception may come from a worker thread, and the windows belong to the UI
+            // thread, so the rest runs there.
+            Current.Dispatcher.Invoke(new Action(() =>
             {
-                Logger.Log.Error(ex);
+                ShowUnhandledException(ex);
 
-                if (Current.Windows.Count > 0)
+                // The dialog has already been shown, but when the runtime is terminating, the error
+                // is also logged and the user is told the app will close.
+                if (e.IsTerminating)
                 {
-                    MessageBox.Show(string.Format("ValteMex {0} has encountered an error and must close. We are sorry for the inconvenience.", ApplicationName),
-                                    ApplicationName,
-                                    MessageBoxButton.OK,
-                                    MessageBoxImage.Stop);
+                    Logger.Log.Error(ex);
+
+                    if (Current.Windows.Count > 0)
+                    {
+                        MessageBox.Show(string.Format("ValteMex {0} has encountered an error and must close. We are sorry for the inconvenience.", ApplicationName),
+                                        ApplicationName,
+                                        MessageBoxButton.OK,
+                                        MessageBoxImage.Stop);
+                    }
                 }
-            }
+            }));
         }
 
         static void ShowUnhandledException(Exception ex)

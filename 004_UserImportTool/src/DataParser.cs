@@ -63,8 +63,9 @@ namespace UserImportTool
             Logger.Log.Debug("Parsinf Excel file");
             ParsedResult parsedData = new ParsedResult();
             // HDR=No keeps the first row as data, and IMEX=1 reads mixed columns as text. This
-            // needs the ACE OLE DB provider to be installed.
-            string conectionString = string.Format("Provider=Microsoft.ACE.OLEDB.12.0;Data Source={0};Extended Properties=\"Excel 8.0;HDR=No;IMEX=1\"", filename);
+            // needs the ACE OLE DB provider to be installed; an xlsx workbook is named as such.
+            string conectionString = string.Format("Provider=Microsoft.ACE.OLEDB.12.0;Data Source={0};Extended Properties=\"{1};HDR=No;IMEX=1\"", filename,
+                Path.GetExtension(filename).Equals(".xlsx", StringComparison.OrdinalIgnoreCase) ? "Excel 12.0 Xml" : "Excel 8.0");
             using (OleDbConnection excelFile = new OleDbConnection(conectionString))
             {
                 excelFile.Open();
@@ -98,6 +99,11 @@ namespace UserImportTool
                                 }
                             }
                         }
+                        if (reader != null)
+                        {
+                            reader.Close();
+                        }
+                        excelCommand.Dispose();
                     }
                 }
             }
@@ -121,8 +127,10 @@ namespace UserImportTool
             else if (extention.ToLowerInvariant().Equals(".xls") || extention.ToLowerInvariant().Equals(".xlsx"))
             {
                 RegistryKey classesRoot = Registry.ClassesRoot;
-                RegistryKey key = classesRoot.OpenSubKey("Excel.Application");
-                return key != null;
+                using (RegistryKey key = classesRoot.OpenSubKey("Excel.Application"))
+                {
+                    return key != null;
+                }
             }
             else
             {

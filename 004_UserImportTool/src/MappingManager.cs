@@ -84,9 +84,8 @@ namespace UserImportTool
             XmlDocument doc = new XmlDocument();
             XmlNodeList nodes = null;
 
-            StreamReader sr = new StreamReader(_mappingFilePath);
-            doc.LoadXml(sr.ReadToEnd());
-            sr.Close();
+            using (StreamReader sr = new StreamReader(_mappingFilePath))
+                doc.LoadXml(sr.ReadToEnd());
 
             //Looks for the name of the map.
             nodes = doc.SelectNodes(string.Format("/MapsList/Map[@MapName={0}]", ToXPathLiteral(checkName)));
@@ -155,9 +154,8 @@ namespace UserImportTool
                 {
                     XmlDocument doc = new XmlDocument();
                     XmlNode node = null;
-                    StreamReader sr = new StreamReader(_mappingFilePath);
-                    doc.LoadXml(sr.ReadToEnd());
-                    sr.Close();
+                    using (StreamReader sr = new StreamReader(_mappingFilePath))
+                        doc.LoadXml(sr.ReadToEnd());
 
                     //Looks for the name of the map.
                     node = doc.SelectSingleNode(string.Format("/MapsList/Map[@MapName={0}]", ToXPathLiteral(checkName)));
@@ -202,10 +200,10 @@ namespace UserImportTool
                 //Remove existing mapping if it is in the list.
                 try
                 {
-                    // Removes any map with the same name before writing, so saving replaces rather
-                    // than duplicates. Failures are only logged, which also covers a name that was
-                    // not found.
-                    RemoveMapByName(mapping.Name);
+                    // Removes the map with the same name and flag before writing, so saving replaces
+                    // rather than duplicates. Failures are only logged, which also covers a name that
+                    // was not found.
+                    RemoveMapByName(mapping.Name, isAdOnly);
                 }
                 catch (Exception ex)
                 {
@@ -216,10 +214,8 @@ namespace UserImportTool
                 {
                     // Reread after the removal so the document reflects the file with the old map
                     // gone.
-                    StreamReader sr = new StreamReader(_mappingFilePath);
-                    doc.LoadXml(sr.ReadToEnd());
-                    sr.Close();
-                    sr.Dispose();
+                    using (StreamReader sr = new StreamReader(_mappingFilePath))
+                        doc.LoadXml(sr.ReadToEnd());
                     rootNode = doc.SelectSingleNode("MapsList");
                 }
                 catch (Exception ex)
@@ -294,10 +290,8 @@ namespace UserImportTool
                 XmlDocument doc = new XmlDocument();
                 XmlNode node = null;
 
-                StreamReader sr = new StreamReader(_mappingFilePath);
-                doc.LoadXml(sr.ReadToEnd());
-                sr.Close();
-                sr.Dispose();
+                using (StreamReader sr = new StreamReader(_mappingFilePath))
+                    doc.LoadXml(sr.ReadToEnd());
                 node = doc.SelectSingleNode("MapsList");
 
                 XmlNodeList mapsNodeList = node.ChildNodes;
@@ -346,7 +340,8 @@ namespace UserImportTool
         /// Remove existing map from the mapping file.
         /// </summary>
         /// <param name="mappingName">Name of the map to be removed.</param>
-        public static void RemoveMapByName(string mappingName)
+        /// <param name="isAdOnly">Whether the map is for AD Only.</param>
+        public static void RemoveMapByName(string mappingName, bool isAdOnly)
         {
             //Returns if the mappingName is empty.
             if (string.IsNullOrEmpty(mappingName))
@@ -360,15 +355,14 @@ namespace UserImportTool
             try
             {
                 XmlDocument doc = new XmlDocument();
-                StreamReader sr = new StreamReader(_mappingFilePath);
-                doc.LoadXml(sr.ReadToEnd());
-                sr.Close();
+                using (StreamReader sr = new StreamReader(_mappingFilePath))
+                    doc.LoadXml(sr.ReadToEnd());
 
                 //Get correct map node and remove it from the file.
-                XmlNode mapNode = doc.SelectSingleNode(string.Format("/MapsList/Map[@MapName={0}]", ToXPathLiteral(mapName)));
+                XmlNode mapNode = doc.SelectSingleNode(string.Format("/MapsList/Map[@MapName={0} and @isAdOnly='{1}']", ToXPathLiteral(mapName), isAdOnly));
                 XmlNode mapDocumentNode = doc.SelectSingleNode("/MapsList");
-                // When no map has this name, mapNode is null, the removal throws and the caller
-                // gets the wrapped error.
+                // When no map has this name and flag, mapNode is null, the removal throws and the
+                // caller gets the wrapped error.
                 mapDocumentNode.RemoveChild(mapNode);
                 doc.Save(_mappingFilePath);
             }
@@ -396,9 +390,8 @@ namespace UserImportTool
             {
                 //Reads through the mappipng file.
                 XmlDocument doc = new XmlDocument();
-                StreamReader sr = new StreamReader(_mappingFilePath);
-                doc.LoadXml(sr.ReadToEnd());
-                sr.Close();
+                using (StreamReader sr = new StreamReader(_mappingFilePath))
+                    doc.LoadXml(sr.ReadToEnd());
 
                 XmlNodeList nodes = null;
 
@@ -474,9 +467,8 @@ namespace UserImportTool
             {
                 XmlDocument doc = new XmlDocument();
                 XmlNodeList nodes = null;
-                StreamReader sr = new StreamReader(_mappingFilePath);
-                doc.LoadXml(sr.ReadToEnd());
-                sr.Close();
+                using (StreamReader sr = new StreamReader(_mappingFilePath))
+                    doc.LoadXml(sr.ReadToEnd());
 
                 //Looks for the name of the map.
                 nodes = doc.SelectNodes(string.Format("/MapsList/Map[@MapName={0}]", ToXPathLiteral(mapping.Name)));

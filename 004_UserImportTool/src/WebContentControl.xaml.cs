@@ -105,22 +105,25 @@ namespace UserImportTool
                 this.Dispatcher.BeginInvoke((Action)(() => HandleResponse(response)));
                 return;
             }
-            // Get the web page
-            if (response != null && response.StatusCode == HttpStatusCode.OK)
+            // Get the web page; disposing the response releases its connection.
+            using (response)
             {
-                var sr = new StreamReader(response.GetResponseStream());
-                String s = sr.ReadToEnd();
-                // Replace target="_blank" since the browser control doesn't support tabs
-                // and it will just throw errors if it comes across one.
-                s = s.Replace("target=\"_blank\"", string.Empty);
-                // Set before NavigateToString so the Navigating event this raises is let through
-                // instead of being sent to the default browser. LoadCompleted clears it.
-                _loading = true;
-                wbBrowser.NavigateToString(s);
-            }
-            else
-            {
-                DisplayError();
+                if (response != null && response.StatusCode == HttpStatusCode.OK)
+                {
+                    var sr = new StreamReader(response.GetResponseStream());
+                    String s = sr.ReadToEnd();
+                    // Replace target="_blank" since the browser control doesn't support tabs
+                    // and it will just throw errors if it comes across one.
+                    s = s.Replace("target=\"_blank\"", string.Empty);
+                    // Set before NavigateToString so the Navigating event this raises is let through
+                    // instead of being sent to the default browser. LoadCompleted clears it.
+                    _loading = true;
+                    wbBrowser.NavigateToString(s);
+                }
+                else
+                {
+                    DisplayError();
+                }
             }
         }
 

@@ -62,8 +62,8 @@ namespace ADRemoval.Controls
     private void DataPasting(object sender, DataObjectPastingEventArgs e) {
       string data = (e.DataObject.GetData(typeof(string))) as string;
 
-      // Cancelling the command rejects the whole paste.
-      if (!(IsTextValid(data))) {
+      // Cancelling the command rejects the whole paste, also one with no text.
+      if (data == null || !(IsTextValid(data))) {
         e.CancelCommand();
         e.Handled = true;
       }
@@ -80,8 +80,8 @@ namespace ADRemoval.Controls
 
       result = IsNumericText(data) && IsInRange(data);
 
-      // Leading zeros are refused: "05" is rejected, but "0" alone is allowed.
-      if (result && data.Length > 1 && data[0] == '0') {
+      // Leading zeros are refused: "05" is rejected, but "0" alone and "0.5" are allowed.
+      if (result && data.Length > 1 && data[0] == '0' && char.IsDigit(data[1])) {
         result = false;
       }
 

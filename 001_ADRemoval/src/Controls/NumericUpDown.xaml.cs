@@ -81,10 +81,13 @@ namespace ADRemoval.Controls
             switch (e.Key)
             {
                 case Key.Up:
+                    // Text typed since the box got focus is taken first, so the step applies to it.
+                    ValidateText();
                     Increment();
                     e.Handled = true;
                     break;
                 case Key.Down:
+                    ValidateText();
                     Decrement();
                     e.Handled = true;
                     break;
@@ -132,10 +135,10 @@ namespace ADRemoval.Controls
         }  
         private void DataPasting(object sender, DataObjectPastingEventArgs e)
         {
-            // Pastes without string data leave clipboard null and are rejected when the composed
-            // text fails to parse.
+            // Pastes without string data leave clipboard null and are rejected, as are those whose
+            // composed text fails to parse.
             var clipboard = e.DataObject.GetData(typeof(string)) as string;
-            if (!IsTextNumeric(clipboard))
+            if (clipboard == null || !IsTextNumeric(clipboard))
             {
                 e.CancelCommand();
                 e.Handled = true;

@@ -73,9 +73,9 @@ namespace UserImportTool.Controls
                                          Size targetSize,
                                          Point offset)
         {
-            // Despite its name, gap holds the height of the working area, used as the lowest Y at
+            // Despite its name, gap holds the bottom edge of the working area, the lowest Y at
             // which the tooltip still fits.
-            int gap = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Height;
+            int gap = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Bottom;
 
             Point MousePosition = this.PointToScreen(Mouse.GetPosition(this));
 

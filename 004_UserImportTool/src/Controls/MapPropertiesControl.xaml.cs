@@ -114,9 +114,8 @@ namespace UserImportTool.Controls
                         Name = prop
                     };
 
-                    // This duplicate check is case-sensitive. An extra property that differs from
-                    // an existing top only in case is added a second time.
-                    if (result.Any(item => item.Description.Equals(prop)) == false)
+                    // The duplicate check ignores case, as the one for the configured tops does.
+                    if (result.Any(item => item.Description.Equals(prop, StringComparison.InvariantCultureIgnoreCase)) == false)
                     {
                         result.Insert(result.Count, attribute);
                     }
@@ -411,6 +410,7 @@ namespace UserImportTool.Controls
             foreach (var resultEntry in props)
             {
                 (resultEntry as MappingDataUIObject).MappedName = string.Empty;
+                (resultEntry as MappingDataUIObject).MappedKey = null;
             }
         }
 
@@ -451,6 +451,7 @@ namespace UserImportTool.Controls
             {
                 _serverAdvancedProperties.Add(data);
             }
+            _backupProperties.Clear();
 
             foreach (MappingDataUIObject prop in serverProperties)
             {
@@ -629,8 +630,8 @@ namespace UserImportTool.Controls
             if (_serverProperties != null)
             {
                 int mappedCount = _serverProperties.Count(item => item.MappedKey != null);
-                // The button state is recounted from MappedKey, because other paths blank only
-                // MappedName.
+                // The button state is recounted from MappedKey, since other entries may still be
+                // mapped.
                 ClearMap.IsEnabled = mappedCount == 0 ? false : true;
             }
         }

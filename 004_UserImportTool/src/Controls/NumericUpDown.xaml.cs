@@ -72,10 +72,13 @@ namespace UserImportTool.Controls
             switch (e.Key)
             {
                 case (Key.Up):
+                    // Text typed since the box got focus is taken first, so the step applies to it.
+                    ValidateText();
                     Increment();
                     e.Handled = true;
                     break;
                 case (Key.Down):
+                    ValidateText();
                     Decrement();
                     e.Handled = true;
                     break;
@@ -122,7 +125,7 @@ namespace UserImportTool.Controls
         private void DataPasting(object sender, System.Windows.DataObjectPastingEventArgs e)
         {
             var textData = e.DataObject.GetData(typeof(string)) as string;
-            if (!IsTextNumeric(textData))
+            if (textData == null || !IsTextNumeric(textData))
             {
                 e.CancelCommand();
                 e.Handled = true;

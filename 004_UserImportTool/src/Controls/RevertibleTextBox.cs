@@ -86,17 +86,16 @@ namespace UserImportTool.Controls
         }
 
         /// <summary>
-        /// The normal style is saved here only when a hint is set; otherwise the saved font size
-        /// stays 0 and the saved brush stays null.
+        /// The normal style is saved here, then the hint is shown when one is set.
         /// </summary>
         protected override void OnInitialized(EventArgs e)
         {
             base.OnInitialized(e);
+            _oldForeground = Foreground;
+            _oldFontSize = FontSize;
             if (!string.IsNullOrEmpty(_revertibleText))
             {
                 InputedText = _revertibleText;
-                _oldForeground = Foreground;
-                _oldFontSize = FontSize;
                 Foreground = _tipForeground;
                 FontSize = _tipFontSize;
             }
@@ -123,8 +122,8 @@ namespace UserImportTool.Controls
         protected override void OnGotFocus(RoutedEventArgs e)
         {
             base.OnGotFocus(e);
-            // The Text getter can clear a shown hint before the comparison is made.
-            if (Text == _revertibleText && !_isTextEntered)
+            // The shown text is read without the Text getter, which would clear a shown hint.
+            if (base.Text == _revertibleText && !_isTextEntered)
             {
                 _isTextEntered = true;
                 InputedText = string.Empty;

@@ -77,7 +77,7 @@ namespace UserImportTool.Controls
 
                 string header = GetSortPropertyName(headerClicked.Column);
                 if (String.IsNullOrEmpty(header))
-                    header = headerClicked.Column.Header as string;
+                    header = Convert.ToString(headerClicked.Column.Header);
                 Sort(header, direction);
 
 

@@ -22,8 +22,8 @@ namespace UserImportTool.Controls
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)
         {
-            // Returns fixed values in the opposite order from the inputs to Convert.
-            return new object[] { true, Visibility.Visible };
+            // Returns fixed values in the order of the inputs to Convert.
+            return new object[] { Visibility.Visible, true };
         }
     }
 }

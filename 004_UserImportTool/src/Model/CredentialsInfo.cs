@@ -67,7 +67,7 @@ namespace UserImportTool.Model
                 string userName = Username;
                 if (String.IsNullOrEmpty(Domain) == false)
                 {
-                    userName = String.Format("{0}\\{1}", _domain, Username);
+                    userName = String.Format("{0}\\{1}", Domain, Username);
                 }
 
                 return userName;

@@ -567,6 +567,11 @@ namespace UserImportTool.Model
                     || _serviceClient.State == CommunicationState.Closing
                     || _serviceClient.State == CommunicationState.Closed)
             {
+                // A faulted client is aborted before it is replaced, releasing its connection.
+                if (_serviceClient != null && _serviceClient.State == CommunicationState.Faulted)
+                {
+                    _serviceClient.Abort();
+                }
                 // ServiceUrl is a format string filled with the host name.
                 _serviceClient = new AdImportServiceClient(EndpointConfigName, string.Format(Settings.ServiceUrl, Credentilas.Hostname));
                 _serviceClient.Initialize();
@@ -733,9 +738,12 @@ namespace UserImportTool.Model
                         catch (Exception ex)
                         {
 
-                            // The client is refreshed after any failure so that a faulted channel
-                            // does not fail every remaining user.
-                            serviceClient = GetServiceClient();
+                            // The service client is refreshed after any failure so that a faulted
+                            // channel does not fail every remaining user.
+                            if (!isMailboxOperation)
+                            {
+                                serviceClient = GetServiceClient();
+                            }
                             notcreatedUsers.Add(string.Format("{0}[{1}]", user.AccountName, ex.Message.Replace("\n", "").Replace("\r", "")));
                             Logger.Log.Error(string.Format("Failed to create user:{0}[{1}]", user.AccountName, ex.ToString()));
                         }

@@ -20,6 +20,9 @@ namespace UserImportTool.ServiceInstaller
         public void Refresh(string host, string login, string password, string serviceName)
         {
             Logger.Log.Debug("Connecting to WMI");
+            // What an earlier call found is dropped, so a removed or changed service is not kept.
+            Dispose();
+            _managementObject = null;
             // Connects to the cimv2 namespace on the host with the given credentials. Connect
             // throws if the host cannot be reached or the login is refused.
             ManagementScope scope = new ManagementScope(@"\\" + host + @"\root\cimv2");
@@ -35,10 +38,9 @@ namespace UserImportTool.ServiceInstaller
                 if (result.Count > 0)
                 {
                     var managementController = UserImportController.GetControllerAfter(); ;
-                    managementController.GetServiceClient();
                     // When the versions differ, _managementObject is not set, and
                     // IsServiceInstalled reports false even though the service exists.
-                    if (managementController != null &&
+                    if (managementController != null && managementController.GetServiceClient() != null &&
                         managementController.Version.Minor == Assembly.GetExecutingAssembly().GetName().Version.Minor &&
                         managementController.Version.Major == Assembly.GetExecutingAssembly().GetName().Version.Major)
                     _managementObject = result.Cast<ManagementObject>().First();

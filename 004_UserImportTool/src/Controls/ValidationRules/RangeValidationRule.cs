@@ -16,10 +16,8 @@ namespace UserImportTool.Controls.ValidationRules
         {
             string validationMessage = null;
             int intValue = 0;
-            // Text that does not parse counts as 0, so it passes when 0 is inside the range. A
-            // null value throws here.
-            Int32.TryParse(value.ToString(), out intValue);
-            if (intValue < Min || intValue > Max)
+            // Text that does not parse is out of range. A null value throws here.
+            if (!Int32.TryParse(value.ToString(), out intValue) || intValue < Min || intValue > Max)
             {
                 validationMessage = String.Format("Please enter value in range from {0} to {1}", Min, Max);
             }
