@@ -2,7 +2,9 @@ using System;
 using System.DirectoryServices;
 using System.IO;
 using System.Linq;
+using System.Runtime.InteropServices;
 using ADImportServiceLib;
+using ADImportServiceLib.ActiveDirectory;
 using ADImportServiceLib.Data;
 using Xunit;
 
@@ -87,7 +89,7 @@ namespace UserImportSuite.Tests
         {
             var user = new UserData { AccountName = "nopass", Password = string.Empty, OrganizationalUnit = Sample.Users };
 
-            Assert.Throws<System.Runtime.InteropServices.COMException>(() => _service.CreateAdAccount(user));
+            Assert.Throws<COMException>(() => _service.CreateAdAccount(user));
 
             var entry = new DirectoryEntry("LDAP://CN=nopass," + Sample.Users);
             Assert.Equal(0x2, (int)entry.Properties["userAccountControl"].Value & 0x2);
@@ -96,7 +98,7 @@ namespace UserImportSuite.Tests
         [Fact]
         public void CreateAdAccountGoesOnAfterAPropertyFails()
         {
-            var helper = new ADImportServiceLib.ActiveDirectory.AdHelper();
+            var helper = new AdHelper();
             helper.EnumerateADproperties("localhost", Sample.Admin, Sample.Password);
             var user = new UserData { AccountName = "kim", Password = "Secret#1", OrganizationalUnit = Sample.Users };
             user.UserProperties.Add(new UserProperty { Name = "Logon-Count", MappedName = "logonCount", Value = "many", Type = "Int" });

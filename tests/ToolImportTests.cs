@@ -95,7 +95,13 @@ namespace UserImportSuite.Tests
             var more = Tool.Users(new DataParser().ParseData(Tool.UsersFile(".csv", "Name,Alias,SamAccountName,Password", "Eli Park,eli,eli,Secret#1", "Fay Lin,fay,fay,Secret#1")), properties, false, ou, "No Such Database");
             more[1].DatabaseName = databases[0].GetFullName();
             // A service client left by an earlier job is dropped: the local import must not need one.
-            try { controller.GetServiceClient().Abort(); } catch (System.Exception) { }
+            try
+            {
+                controller.GetServiceClient().Abort();
+            }
+            catch (System.Exception)
+            {
+            }
             controller.ImportUsers(false, more);
 
             Assert.StartsWith("Could not create the following users: Eli Park[", Tool.Last);

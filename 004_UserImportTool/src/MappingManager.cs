@@ -85,7 +85,9 @@ namespace UserImportTool
             XmlNodeList nodes = null;
 
             using (StreamReader sr = new StreamReader(_mappingFilePath))
+            {
                 doc.LoadXml(sr.ReadToEnd());
+            }
 
             //Looks for the name of the map.
             nodes = doc.SelectNodes(string.Format("/MapsList/Map[@MapName={0}]", ToXPathLiteral(checkName)));
@@ -155,7 +157,9 @@ namespace UserImportTool
                     XmlDocument doc = new XmlDocument();
                     XmlNode node = null;
                     using (StreamReader sr = new StreamReader(_mappingFilePath))
+                    {
                         doc.LoadXml(sr.ReadToEnd());
+                    }
 
                     //Looks for the name of the map.
                     node = doc.SelectSingleNode(string.Format("/MapsList/Map[@MapName={0}]", ToXPathLiteral(checkName)));
@@ -215,7 +219,9 @@ namespace UserImportTool
                     // Reread after the removal so the document reflects the file with the old map
                     // gone.
                     using (StreamReader sr = new StreamReader(_mappingFilePath))
+                    {
                         doc.LoadXml(sr.ReadToEnd());
+                    }
                     rootNode = doc.SelectSingleNode("MapsList");
                 }
                 catch (Exception ex)
@@ -291,7 +297,9 @@ namespace UserImportTool
                 XmlNode node = null;
 
                 using (StreamReader sr = new StreamReader(_mappingFilePath))
+                {
                     doc.LoadXml(sr.ReadToEnd());
+                }
                 node = doc.SelectSingleNode("MapsList");
 
                 XmlNodeList mapsNodeList = node.ChildNodes;
@@ -356,7 +364,9 @@ namespace UserImportTool
             {
                 XmlDocument doc = new XmlDocument();
                 using (StreamReader sr = new StreamReader(_mappingFilePath))
+                {
                     doc.LoadXml(sr.ReadToEnd());
+                }
 
                 //Get correct map node and remove it from the file.
                 XmlNode mapNode = doc.SelectSingleNode(string.Format("/MapsList/Map[@MapName={0} and @isAdOnly='{1}']", ToXPathLiteral(mapName), isAdOnly));
@@ -391,7 +401,9 @@ namespace UserImportTool
                 //Reads through the mappipng file.
                 XmlDocument doc = new XmlDocument();
                 using (StreamReader sr = new StreamReader(_mappingFilePath))
+                {
                     doc.LoadXml(sr.ReadToEnd());
+                }
 
                 XmlNodeList nodes = null;
 
@@ -468,7 +480,9 @@ namespace UserImportTool
                 XmlDocument doc = new XmlDocument();
                 XmlNodeList nodes = null;
                 using (StreamReader sr = new StreamReader(_mappingFilePath))
+                {
                     doc.LoadXml(sr.ReadToEnd());
+                }
 
                 //Looks for the name of the map.
                 nodes = doc.SelectNodes(string.Format("/MapsList/Map[@MapName={0}]", ToXPathLiteral(mapping.Name)));
