@@ -58,14 +58,14 @@ namespace ADImportServiceLib
 
 		public void CreateAdAccount(UserData user)
 		{
-			AdImpersonator ip = null;
+			AdImpersonator impersonator = null;
 			try
 			{
 				// Without SetCredentials having been called, the account is created under the
 				// service's own identity.
 				if (_useImpersonation && _credentials != null)
 				{
-					ip = new AdImpersonator(_credentials.Domain, _credentials.Login, _credentials.Password);
+					impersonator = new AdImpersonator(_credentials.Domain, _credentials.Login, _credentials.Password);
 				}
 
 				string message = string.Empty;
@@ -77,9 +77,9 @@ namespace ADImportServiceLib
 			}
 			finally
 			{
-				if (ip != null)
+				if (impersonator != null)
 				{
-					ip.Dispose();
+					impersonator.Dispose();
 				}
 			}
 		}
@@ -107,22 +107,22 @@ namespace ADImportServiceLib
 
 			exchange.Domain = _domainName;
 
-			AdImpersonator ip = null;
+			AdImpersonator impersonator = null;
 			try
 			{
 				// Impersonation applies only when the Exchange implementation asks for it and the
 				// configuration and stored credentials allow it.
 				if (exchange.ImpersonationRequired && _useImpersonation && _credentials != null)
 				{
-					ip = new AdImpersonator(_credentials.Domain, _credentials.Login, _credentials.Password);
+					impersonator = new AdImpersonator(_credentials.Domain, _credentials.Login, _credentials.Password);
 				}
 				exchange.CreateMailbox(user, out message);
 			}
 			finally
 			{
-				if (ip != null)
+				if (impersonator != null)
 				{
-					ip.Dispose();
+					impersonator.Dispose();
 				}
 			}
 			return message;

@@ -68,25 +68,25 @@ namespace ADImportServiceLib.ActiveDirectory
 			// Extended right for changing a user's own password, granted or denied to both Self
 			// and Everyone.
 			Guid guidChangePassword = new Guid("{ab721a53-1e2f-11d0-9819-00aa0040529b}"); //"User-Change-Password";
-			IdentityReference EveryoneAccount = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
-			IdentityReference SelfAccount = new SecurityIdentifier(WellKnownSidType.SelfSid, null);
+			IdentityReference everyoneAccount = new SecurityIdentifier(WellKnownSidType.WorldSid, null);
+			IdentityReference selfAccount = new SecurityIdentifier(WellKnownSidType.SelfSid, null);
 
-			ActiveDirectoryAccessRule rule1 = new ActiveDirectoryAccessRule(
-				SelfAccount,
+			ActiveDirectoryAccessRule selfRule = new ActiveDirectoryAccessRule(
+				selfAccount,
 				ActiveDirectoryRights.ExtendedRight,
 				canChangePwd ? AccessControlType.Allow : AccessControlType.Deny, 
 				guidChangePassword);
 
-			ActiveDirectoryAccessRule rule2 = new ActiveDirectoryAccessRule(
-				EveryoneAccount,
+			ActiveDirectoryAccessRule everyoneRule = new ActiveDirectoryAccessRule(
+				everyoneAccount,
 				ActiveDirectoryRights.ExtendedRight,
 				canChangePwd ? AccessControlType.Allow : AccessControlType.Deny,
 				guidChangePassword);
 
 			// Deny entries are evaluated before allow entries, so passing false blocks the user
 			// from changing their password.
-			user.ObjectSecurity.AddAccessRule(rule1);
-			user.ObjectSecurity.AddAccessRule(rule2);
+			user.ObjectSecurity.AddAccessRule(selfRule);
+			user.ObjectSecurity.AddAccessRule(everyoneRule);
 			user.CommitChanges();
 		}
 
@@ -120,9 +120,9 @@ namespace ADImportServiceLib.ActiveDirectory
 			user.CommitChanges();
 
 			// Open the account for editing by enabling it
-			int val = (int)user.Properties["userAccountControl"].Value;
+			int accountControl = (int)user.Properties["userAccountControl"].Value;
 			// Clears only the disable bit and keeps the other flags, e.g. 0x202 becomes 0x200.
-			user.Properties["userAccountControl"].Value = val & ~ACCOUNTDISABLE;
+			user.Properties["userAccountControl"].Value = accountControl & ~ACCOUNTDISABLE;
 			user.CommitChanges();
 
 			// Set Password
@@ -137,12 +137,12 @@ namespace ADImportServiceLib.ActiveDirectory
 
 				if (changePwdOnLogon != null)
 				{
-					bool v = false;
-					if (bool.TryParse(changePwdOnLogon.Value, out v))
+					bool changeAtLogon = false;
+					if (bool.TryParse(changePwdOnLogon.Value, out changeAtLogon))
 					{
 						// pwdLastSet 0 forces a change at next logon; -1 stamps the current time
 						// so none is required. An unparsable value leaves it unchanged.
-						user.Properties["pwdLastSet"].Value = v ? 0 : -1;
+						user.Properties["pwdLastSet"].Value = changeAtLogon ? 0 : -1;
 					}
 				}
 				else
@@ -177,9 +177,9 @@ namespace ADImportServiceLib.ActiveDirectory
 				if (convertedValue)
 				{
 					// get current value
-					val = (int)user.Properties["userAccountControl"].Value;
+					accountControl = (int)user.Properties["userAccountControl"].Value;
 					// add flag
-					user.Properties["userAccountControl"].Value = val | DONT_EXPIRE_PASSWORD;
+					user.Properties["userAccountControl"].Value = accountControl | DONT_EXPIRE_PASSWORD;
 					user.CommitChanges();
 				}
 			}
@@ -431,8 +431,8 @@ namespace ADImportServiceLib.ActiveDirectory
 				{
 					// Depends on _properties filled by an earlier EnumerateADproperties call;
 					// while it is empty, no custom property is written.
-					var refe = _properties.FirstOrDefault(it => it.CommonName.Equals(item.Name, StringComparison.InvariantCultureIgnoreCase));
-					if (refe == null)
+					var schemaProperty = _properties.FirstOrDefault(it => it.CommonName.Equals(item.Name, StringComparison.InvariantCultureIgnoreCase));
+					if (schemaProperty == null)
 					{
 						continue;
 					}
@@ -467,7 +467,7 @@ namespace ADImportServiceLib.ActiveDirectory
 
 					try
 					{
-						user.Properties[item.MappedName].Value = TypeConverter(item, refe.IsSingleValued);
+						user.Properties[item.MappedName].Value = TypeConverter(item, schemaProperty.IsSingleValued);
 						user.CommitChanges();
 					}
 					catch (Exception ad)
@@ -575,7 +575,7 @@ namespace ADImportServiceLib.ActiveDirectory
 			var allProps = objClass.GetAllProperties();
 			// Cached so CreateCustomProperties can look up each attribute by common name and see
 			// whether it is single-valued.
-			_properties = allProps.Cast<ActiveDirectorySchemaProperty>().Select(p => p);
+			_properties = allProps.Cast<ActiveDirectorySchemaProperty>();
 
 			var result = allProps.Cast<ActiveDirectorySchemaProperty>().Select(p => new PropertiesDataContainer
 			{

@@ -19,13 +19,13 @@ namespace ADImportServiceLib.Data {
         /// group already contains it, when there is no server, or when there is no storage group,
         /// so the full name never lists the server twice.
         /// </summary>
-        public MailboxDatabase(PsResult pso) {
-            if (pso.Properties.ContainsKey("Name") && pso.Properties["Name"] != null)
-                this.Name = pso.Properties["Name"].ToString();
-            if (pso.Properties.ContainsKey("Server") && pso.Properties["Server"] != null)
-                this.Server = pso.Properties["Server"].ToString();
-            if (pso.Properties.ContainsKey("StorageGroup") && pso.Properties["StorageGroup"] != null) {
-                this.StorageGroup = pso.Properties["StorageGroup"].ToString();
+        public MailboxDatabase(PsResult result) {
+            if (result.Properties.ContainsKey("Name") && result.Properties["Name"] != null)
+                this.Name = result.Properties["Name"].ToString();
+            if (result.Properties.ContainsKey("Server") && result.Properties["Server"] != null)
+                this.Server = result.Properties["Server"].ToString();
+            if (result.Properties.ContainsKey("StorageGroup") && result.Properties["StorageGroup"] != null) {
+                this.StorageGroup = result.Properties["StorageGroup"].ToString();
                 if (this.Server == null || this.StorageGroup.Contains(this.Server)) 
                     this.Server = string.Empty;
             } else 
