@@ -4,7 +4,7 @@ using System.IO;
 
 namespace ADImportServiceLib {
     /// <summary>
-    /// Write only buffers. Nothing reaches the file until OnTimerTick runs, which here happens
+    /// Write only buffers. Nothing reaches the file until WritePendingMessages runs, which happens
     /// through Flush or Close.
     /// </summary>
     internal class BufferedTextWriterTraceListener : TraceListener {
@@ -44,10 +44,9 @@ namespace ADImportServiceLib {
         }
 
         /// <summary>
-        /// On timer tick handler
+        /// Appends the buffered messages to the log file
         /// </summary>
-        /// <param name="status">The status.</param>
-        private void OnTimerTick(object status) {
+        private void WritePendingMessages() {
             List<string> messages;
 
             // Messages are copied out and the buffer cleared under the buffer lock, so new Writes
@@ -57,7 +56,7 @@ namespace ADImportServiceLib {
                 if (this._pendingMessages.Count == 0)
                     return;
 
-                // Copy pending messages and clear bufferen
+                // Copy pending messages and clear buffer
                 messages = new List<string>(this._pendingMessages);
                 this._pendingMessages.Clear();
             }
@@ -104,7 +103,7 @@ namespace ADImportServiceLib {
         ///<filterpriority>2</filterpriority>
         public override void Flush() {
             // Writes everything pending synchronously before the base flush.
-            this.OnTimerTick(null);
+            this.WritePendingMessages();
             base.Flush();
         }
 
@@ -114,7 +113,7 @@ namespace ADImportServiceLib {
         ///
         ///<filterpriority>2</filterpriority>
         public override void Close() {
-            this.OnTimerTick(null);
+            this.WritePendingMessages();
             base.Close();
         }
     }

@@ -15,7 +15,7 @@ namespace ADImportServiceLib
 	public class Logging
     {
 		/// <summary>
-		/// Loggin level
+		/// Logging level
 		/// </summary>
 		private static TraceLevel _loggingLevel;
 		/// <summary>

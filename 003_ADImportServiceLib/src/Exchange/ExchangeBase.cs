@@ -63,7 +63,7 @@ namespace ADImportServiceLib.Exchange {
         public abstract void CreateMailbox(UserData userData, out string message);
 
         /// <summary>
-        /// Getses all available properties for mailbox
+        /// Gets all available properties for mailbox
         /// </summary>
         /// <returns></returns>
         public abstract List<PropertiesDataContainer> EnumerateMailboxProperties();

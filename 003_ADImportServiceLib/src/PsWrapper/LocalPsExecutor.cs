@@ -158,7 +158,7 @@ namespace ADImportServiceLib.PsWrapper
 		        {
                     sb.AppendLine("Error: " + err + "\n");
 		        }
-                //Must dispose EmoteCommand attribute term from Pipeline to use the pipeline again.
+                // A pipeline runs only once, so it is disposed before the next command.
                 Pipeline.Dispose();
                 // Set to null so the next RunCommand creates a new pipeline, since a pipeline that
                 // has run cannot be invoked again.
@@ -169,7 +169,7 @@ namespace ADImportServiceLib.PsWrapper
 		    }
 
 			_log.Info("LocalPsExecutor-RunCommand", "Results available");
-            //Must dispose EmoteCommand attribute term from Pipeline to use the pipeline again.
+            // A pipeline runs only once, so it is disposed before the next command.
             Pipeline.Dispose();
             Pipeline = null;
 			// Results are built right away with ToList, so log entries and exceptions happen here
@@ -194,17 +194,17 @@ namespace ADImportServiceLib.PsWrapper
 
             var result = new PsResult();
 
-            foreach (string resultPropertiesToLoad in propertiesToGet)
+            foreach (string propertyName in propertiesToGet)
             {
-                if (psObject.Properties[resultPropertiesToLoad] != null)
+                if (psObject.Properties[propertyName] != null)
                 {
-					var value = psObject.Properties[resultPropertiesToLoad].Value;
-					result.Properties.Add(resultPropertiesToLoad, value);
-                	_log.Debug("LocalPsExecutor-CreateResult", resultPropertiesToLoad + ": " + value);
+					var value = psObject.Properties[propertyName].Value;
+					result.Properties.Add(propertyName, value);
+                	_log.Debug("LocalPsExecutor-CreateResult", propertyName + ": " + value);
                 }
                 else
                 {
-					_log.Warning("LocalPsExecutor-CreateResult", resultPropertiesToLoad + " is not available");	
+					_log.Warning("LocalPsExecutor-CreateResult", propertyName + " is not available");	
                 }
             }
 
