@@ -2,7 +2,6 @@ using System;
 using System.Configuration;
 using System.Diagnostics;
 using System.ServiceModel;
-using System.ServiceModel.Description;
 using System.ServiceProcess;
 using ADImportServiceLib;
 
@@ -58,7 +57,7 @@ namespace AdImportServiceHost
             {                
                 // Full exception text keeps the stack trace; flushing before rethrow gets it to
                 // the log even if the process ends when the start fails.
-                _log.Error("OnStart", "Error: " + ex.ToString());
+                _log.Error("OnStart", "Error: " + ex);
                 Logging.Flush();
                 // Rethrowing lets the service controller see the start as failed instead of
                 // running with no host.
