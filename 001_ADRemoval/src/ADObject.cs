@@ -82,14 +82,14 @@ namespace ADRemoval
                     searcher.PropertiesToLoad.Add(propName);
                 if (IsCancelled) return;
  
-                var res = searcher.FindAll();
-                if (res != null)
+                var results = searcher.FindAll();
+                if (results != null)
                 {
-                    Logger.Log.DebugFormat("{0} items found", res.Count);
-                    foreach (SearchResult s in res)
+                    Logger.Log.DebugFormat("{0} items found", results.Count);
+                    foreach (SearchResult result in results)
                     {
                         AdObject item=null;
-                        bool cont = false;
+                        bool merged = false;
                         List<AdObject> similarItems = null;
 
                         //synchonization section
@@ -98,13 +98,13 @@ namespace ADRemoval
                             // Cancellation suppresses  any info aggregating
                             if (IsCancelled) return;
 
-                            item = CreateFromSearchResult(s);
+                            item = CreateFromSearchResult(result);
                             item.rootDSE = root;
                             
                             //проверяем нужно ли копить результаты поиска с разных контроллеров
                             if (objectCollection.Count(ad => ad.DisplayName.Equals(item.DisplayName, StringComparison.InvariantCultureIgnoreCase)) == connectedServers.Count - 1)
                             {
-                                cont = true;
+                                merged = true;
                                 //если элемент дублируется на разных ДС, сохраняем все такие найденные элементы
                                 similarItems = objectCollection.Where(ao => ao.DisplayName.Equals(item.DisplayName, StringComparison.InvariantCultureIgnoreCase)).ToList();
                                 foreach (var similarItem in similarItems)
@@ -116,15 +116,15 @@ namespace ADRemoval
                         }
 
                         //notify
-                        if (cont && item != null && similarItems != null && similarItems.Count > 0)
+                        if (merged && item != null && similarItems != null && similarItems.Count > 0)
                         {
                             //ищем самый последний вход из найденных и отдаем на отображение
-                            var obj = similarItems[0];
+                            var newest = similarItems[0];
                             foreach (var ao in similarItems)
-                                if (ao.LastLogon > obj.LastLogon)
-                                    obj = ao;                            
+                                if (ao.LastLogon > newest.LastLogon)
+                                    newest = ao;                            
                             
-                            notifyAddItems.Invoke(obj, false, null);
+                            notifyAddItems.Invoke(newest, false, null);
                         }                        
                     }
                 }
@@ -143,7 +143,7 @@ namespace ADRemoval
                         {
                             //The server is not operational exception thrown out of the loop in order to notify user about the problem.
                             throw;
-                        };
+                        }
                     }
                     
             }
@@ -202,7 +202,7 @@ namespace ADRemoval
                 {
                     //The server is not operational exception thrown out of the loop in order to notify user about the problem.
                     throw;
-                };
+                }
             }
             return user;
         }

@@ -16,32 +16,32 @@ namespace ADRemoval {
 
     protected override AdObject CreateFromSearchResult(SearchResult result) {
 
-      AdComputer obj = new AdComputer();
+      AdComputer computer = new AdComputer();
 
       try {
         DirectoryEntry entry = result.GetDirectoryEntry();
         
         // The display name falls back from the DNS host name, to name, to the entry's Username.
         if (entry.Properties["dNSHostName"].Value != null) {
-          obj.DisplayName = entry.Properties["dNSHostName"].Value.ToString();
+          computer.DisplayName = entry.Properties["dNSHostName"].Value.ToString();
         }
         else if (entry.Properties["name"].Value != null) {
-          obj.DisplayName = entry.Properties["name"].Value.ToString();
+          computer.DisplayName = entry.Properties["name"].Value.ToString();
         }
         else {
-          obj.DisplayName = entry.Username;
+          computer.DisplayName = entry.Username;
         }
 
         // lastLogon is preferred over lastLogonTimestamp. If neither attribute is present,
         // LastLogon keeps its default.
         if (entry.Properties["lastLogon"].Value != null) {
-          obj.LastLogon = AdObjectConvertor.GetDate((Int64)AdObjectConvertor.GetADSIComObjectValue(entry.Properties["lastLogon"].Value));
+          computer.LastLogon = AdObjectConvertor.GetDate((Int64)AdObjectConvertor.GetADSIComObjectValue(entry.Properties["lastLogon"].Value));
         }
         else if (entry.Properties["lastLogonTimestamp"].Value != null) {
-          obj.LastLogon = AdObjectConvertor.GetDate((Int64)AdObjectConvertor.GetADSIComObjectValue(entry.Properties["lastLogonTimestamp"].Value));
+          computer.LastLogon = AdObjectConvertor.GetDate((Int64)AdObjectConvertor.GetADSIComObjectValue(entry.Properties["lastLogonTimestamp"].Value));
         }
 
-        obj.DirectoryEntry = entry;
+        computer.DirectoryEntry = entry;
 
       }
       catch (Exception ex) {
@@ -55,7 +55,7 @@ namespace ADRemoval {
         }
       }
 
-      return obj;
+      return computer;
     }
   }
 }
