@@ -62,28 +62,28 @@ namespace ADRemoval
         sw.WriteLine(string.Format("# {0}", ResourceHelper.GetString("AssemblyTitle"))); //1st row - product name
         sw.WriteLine(string.Format("# {0}", DateTime.Now.ToString(CultureInfo.CurrentCulture.DateTimeFormat.ShortDatePattern))); //2nd row - export date
 
-        System.Text.StringBuilder columnNames = new System.Text.StringBuilder(); //3rd row - column names
+        System.Text.StringBuilder row = new System.Text.StringBuilder(); //3rd row - column names
         {
           bool isName = (columns & ExportColumnsTypes.Name) == ExportColumnsTypes.Name;
           if (isName)
           {
-            columnNames.Append(string.Format(tagFormat, "Name"));
+            row.Append(string.Format(tagFormat, "Name"));
           }
 
           bool isLogon = (columns & ExportColumnsTypes.Logon) == ExportColumnsTypes.Logon;
           if (isLogon)
           {
-            columnNames.Append(string.Format(tagFormat, "Last Logon"));
+            row.Append(string.Format(tagFormat, "Last Logon"));
           }
 
           bool isPath = (columns & ExportColumnsTypes.Path) == ExportColumnsTypes.Path;
           if (isPath)
           {
             // Path is always the last column, so it gets no trailing separator.
-            columnNames.Append("\"Directory Entry Path\"");
+            row.Append("\"Directory Entry Path\"");
           }
 
-          var str = columnNames.ToString();
+          var str = row.ToString();
           // This trim is only needed when Path is not exported, because the row then ends with a
           // separator.
           if (str.EndsWith(listSeparator))
@@ -97,12 +97,12 @@ namespace ADRemoval
         //body
         foreach (var item in items)
         {
-          columnNames = new System.Text.StringBuilder();
+          row = new System.Text.StringBuilder();
           {
             bool isName = (columns & ExportColumnsTypes.Name) == ExportColumnsTypes.Name;
             if (isName)
             {
-              columnNames.Append(string.Format(tagFormat, item.DisplayName));
+              row.Append(string.Format(tagFormat, item.DisplayName));
             }
           }
 
@@ -110,7 +110,7 @@ namespace ADRemoval
             bool isLogon = (columns & ExportColumnsTypes.Logon) == ExportColumnsTypes.Logon;
             if (isLogon)
             {
-              columnNames.Append(string.Format(tagFormat, (new DateToStringConverter()).Convert(item.LastLogon, null, null, CultureInfo.CurrentCulture)));
+              row.Append(string.Format(tagFormat, (new DateToStringConverter()).Convert(item.LastLogon, null, null, CultureInfo.CurrentCulture)));
             }
 
           }
@@ -121,11 +121,11 @@ namespace ADRemoval
             {
               // Same as the header row: no separator after the Path value, because it is the last
               // column.
-              columnNames.Append(string.Format("\"{0}\"", item.DirectoryEntryPath));
+              row.Append(string.Format("\"{0}\"", item.DirectoryEntryPath));
             }
           }
 
-          var str = columnNames.ToString();
+          var str = row.ToString();
           if (str.EndsWith(listSeparator))
           {
             str = str.Substring(0, str.Length - listSeparator.Length);

@@ -20,7 +20,7 @@ namespace ADRemoval.Controls
             InitializeComponent();
 
             txtBox.AddHandler(DataObject.PastingEvent, new DataObjectPastingEventHandler(DataPasting));
-            txtBox.PreviewTextInput += NumericTextBox_PreviewTextInput;
+            txtBox.PreviewTextInput += txtBox_PreviewTextInput;
         }
 
         public int Value
@@ -127,7 +127,7 @@ namespace ADRemoval.Controls
             ValidateText();
         }
 
-        private void NumericTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
+        private void txtBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             // Tests the text as it would look after the input replaces the selection, so "1" typed
             // over "5" in "250" gives "210" and passes.
