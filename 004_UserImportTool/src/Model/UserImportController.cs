@@ -78,7 +78,7 @@ namespace UserImportTool.Model
         /// <summary>
         /// Returns null until GetController has been called once.
         /// </summary>
-        public static UserImportController GetControllerAfter()
+        public static UserImportController GetExistingController()
         {
             return _userImportController;
         }
@@ -372,15 +372,15 @@ namespace UserImportTool.Model
                         UpdateProcess(ImportProcessStatus.Warning, "Cancelled");
                         return null;
                     }
-                    using (var impersonate = new AdImpersonator(Credentilas.Domain, Credentilas.Username, Credentilas.Password))
+                    using (new AdImpersonator(Credentilas.Domain, Credentilas.Username, Credentilas.Password))
                     {
-                        string m;
+                        string installMessage;
                         // A false result means the install did not complete; the existing service
                         // is then probed, and the import continues only if Ping and GetVersion
                         // succeed.
                         if (!MSIInstaller.InstallService(Settings.MSIFileName, Credentilas, Settings.MSIInstallerDeployPath,
                             Settings.ServiceName, Settings.RemoteInstallationLogFileName, 
-                            _processCallback, out m))
+                            _processCallback, out installMessage))
                         {
                             try
                             {
@@ -396,7 +396,7 @@ namespace UserImportTool.Model
                                 }
                                 else
                                 {
-                                    var message = string.IsNullOrEmpty(m) ? "Service is unavailable" : m;
+                                    var message = string.IsNullOrEmpty(installMessage) ? "Service is unavailable" : installMessage;
                                     Logger.Log.Error("Service is unavailable", ex);
                                     _processCallback(ImportProcessStatus.Warning, message);
                                 }
@@ -408,10 +408,10 @@ namespace UserImportTool.Model
                         {
                             // The install succeeded but produced a message, which is shown as a
                             // warning and does not stop the preload.
-                            if (!string.IsNullOrEmpty(m))
+                            if (!string.IsNullOrEmpty(installMessage))
                             {
-                                Logger.Log.Error(m);
-                                _processCallback(ImportProcessStatus.Warning, m);
+                                Logger.Log.Error(installMessage);
+                                _processCallback(ImportProcessStatus.Warning, installMessage);
                             }
                         }
                     }

@@ -37,12 +37,12 @@ namespace UserImportTool.ServiceInstaller
                 ManagementObjectCollection result = searcher.Get();
                 if (result.Count > 0)
                 {
-                    var managementController = UserImportController.GetControllerAfter(); ;
+                    var importController = UserImportController.GetExistingController();
                     // When the versions differ, _managementObject is not set, and
                     // IsServiceInstalled reports false even though the service exists.
-                    if (managementController != null && managementController.GetServiceClient() != null &&
-                        managementController.Version.Minor == Assembly.GetExecutingAssembly().GetName().Version.Minor &&
-                        managementController.Version.Major == Assembly.GetExecutingAssembly().GetName().Version.Major)
+                    if (importController != null && importController.GetServiceClient() != null &&
+                        importController.Version.Minor == Assembly.GetExecutingAssembly().GetName().Version.Minor &&
+                        importController.Version.Major == Assembly.GetExecutingAssembly().GetName().Version.Major)
                     _managementObject = result.Cast<ManagementObject>().First();
                 }
             }

@@ -1,5 +1,3 @@
-using System.Security.Principal;
-
 namespace UserImportTool.ServiceInstaller
 {
     public enum ServiceState
