@@ -105,12 +105,12 @@ namespace UserImportTool
                         {
                             // Type is not read here, so two maps differing only in Type compare as
                             // identical.
-                            MappingDataUIObject savedMdUIOb = new MappingDataUIObject();
-                            savedMdUIOb.Description = childNode.Attributes["Description"].Value;
-                            savedMdUIOb.Name = childNode.Attributes["Name"].Value;
-                            savedMdUIOb.MappedName = childNode.Attributes["MappedName"].Value;
+                            MappingDataUIObject savedObject = new MappingDataUIObject();
+                            savedObject.Description = childNode.Attributes["Description"].Value;
+                            savedObject.Name = childNode.Attributes["Name"].Value;
+                            savedObject.MappedName = childNode.Attributes["MappedName"].Value;
 
-                            savedMappingDataUIObjects.Add(savedMdUIOb);
+                            savedMappingDataUIObjects.Add(savedObject);
                         }
 
                         // Different entry counts can never match, so the pairwise comparison is
@@ -131,7 +131,6 @@ namespace UserImportTool
                                               d.mappingDataUIObject.MappedName.Equals(d.savedMappingDataUIObject.MappedName, StringComparison.InvariantCultureIgnoreCase))
                                   .Select(d => d.savedMappingDataUIObject).Count())
                             {
-                                XmlNode mapDocumentNode = doc.SelectSingleNode("MapsList");
                                 return true;
                             }
                         }
@@ -256,12 +255,12 @@ namespace UserImportTool
                 //Property nodes.
                 foreach (MappingDataUIObject uiObject in mappingData)
                 {
-                    XmlElement proeprtyNode = doc.CreateElement("Property");
-                    proeprtyNode.SetAttribute("Name", uiObject.Name);
-                    proeprtyNode.SetAttribute("Type", uiObject.Type);
-                    proeprtyNode.SetAttribute("Description", uiObject.Description);
-                    proeprtyNode.SetAttribute("MappedName", uiObject.MappedName);
-                    mapDocumentNode.AppendChild(proeprtyNode);
+                    XmlElement propertyNode = doc.CreateElement("Property");
+                    propertyNode.SetAttribute("Name", uiObject.Name);
+                    propertyNode.SetAttribute("Type", uiObject.Type);
+                    propertyNode.SetAttribute("Description", uiObject.Description);
+                    propertyNode.SetAttribute("MappedName", uiObject.MappedName);
+                    mapDocumentNode.AppendChild(propertyNode);
                 }
 
                 // The whole file is rewritten from this document each time.
@@ -424,12 +423,12 @@ namespace UserImportTool
                             List<MappingDataUIObject> savedMappingDataUIObjects = new List<MappingDataUIObject>();
                             foreach (XmlNode childNode in node)
                             {
-                                MappingDataUIObject savedMdUIOb = new MappingDataUIObject();
-                                savedMdUIOb.Description = childNode.Attributes["Description"].Value;
-                                savedMdUIOb.Name = childNode.Attributes["Name"].Value;
-                                savedMdUIOb.MappedName = childNode.Attributes["MappedName"].Value;
+                                MappingDataUIObject savedObject = new MappingDataUIObject();
+                                savedObject.Description = childNode.Attributes["Description"].Value;
+                                savedObject.Name = childNode.Attributes["Name"].Value;
+                                savedObject.MappedName = childNode.Attributes["MappedName"].Value;
 
-                                savedMappingDataUIObjects.Add(savedMdUIOb);
+                                savedMappingDataUIObjects.Add(savedObject);
                             }
 
                             if (mapping.MappingData.Count == savedMappingDataUIObjects.Count)
@@ -499,12 +498,12 @@ namespace UserImportTool
                             List<MappingDataUIObject> savedMappingDataUIObjects = new List<MappingDataUIObject>();
                             foreach (XmlNode childNode in node)
                             {
-                                MappingDataUIObject savedMdUIOb = new MappingDataUIObject();
-                                savedMdUIOb.Description = childNode.Attributes["Description"].Value;
-                                savedMdUIOb.Name = childNode.Attributes["Name"].Value;
-                                savedMdUIOb.MappedName = childNode.Attributes["MappedName"].Value;
+                                MappingDataUIObject savedObject = new MappingDataUIObject();
+                                savedObject.Description = childNode.Attributes["Description"].Value;
+                                savedObject.Name = childNode.Attributes["Name"].Value;
+                                savedObject.MappedName = childNode.Attributes["MappedName"].Value;
 
-                                savedMappingDataUIObjects.Add(savedMdUIOb);
+                                savedMappingDataUIObjects.Add(savedObject);
                             }
 
                             if (mapping.MappingData.Count == savedMappingDataUIObjects.Count)
