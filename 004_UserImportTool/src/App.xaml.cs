@@ -170,14 +170,14 @@ namespace UserImportTool
                 // its default handler.
                 if (landingAnchor.Length > 0 && _activeBrowser.EndsWith(".exe", StringComparison.InvariantCultureIgnoreCase))
                 {
-                    Process ieProc = new Process();
+                    Process browserProcess = new Process();
 
-                    ieProc.StartInfo.FileName = "\"" + _activeBrowser + "\"";
-                    ieProc.StartInfo.Arguments = "\"" + request + landingAnchor + "\"";
+                    browserProcess.StartInfo.FileName = "\"" + _activeBrowser + "\"";
+                    browserProcess.StartInfo.Arguments = "\"" + request + landingAnchor + "\"";
 
-                    Logger.Log.DebugFormat("Filename='{0}', arguments='{1}'", ieProc.StartInfo.FileName, ieProc.StartInfo.Arguments);
+                    Logger.Log.DebugFormat("Filename='{0}', arguments='{1}'", browserProcess.StartInfo.FileName, browserProcess.StartInfo.Arguments);
 
-                    ieProc.Start();
+                    browserProcess.Start();
                 }
                 else
                 {

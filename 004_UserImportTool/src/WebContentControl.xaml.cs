@@ -50,20 +50,20 @@ namespace UserImportTool
                 // HandleResponse shows as an error.
                 AsyncCallback cb = (IAsyncResult x) =>
                 {
-                    HttpWebResponse r = null;
+                    HttpWebResponse response = null;
                     try
                     {
-                        r = req.EndGetResponse(x) as HttpWebResponse;
+                        response = req.EndGetResponse(x) as HttpWebResponse;
                     }
                     catch (WebException ex)
                     {
-                        r = ex.Response as HttpWebResponse;
+                        response = ex.Response as HttpWebResponse;
                     }
                     catch (Exception)
                     {
-                        r = null;
+                        response = null;
                     }
-                    HandleResponse(r);
+                    HandleResponse(response);
                 };
                 // Exceptions from Create or BeginGetResponse (bad URI, unsupported scheme) are
                 // thrown here, on the UI thread, so DisplayError can touch the controls directly.
@@ -111,14 +111,14 @@ namespace UserImportTool
                 if (response != null && response.StatusCode == HttpStatusCode.OK)
                 {
                     var sr = new StreamReader(response.GetResponseStream());
-                    String s = sr.ReadToEnd();
+                    String html = sr.ReadToEnd();
                     // Replace target="_blank" since the browser control doesn't support tabs
                     // and it will just throw errors if it comes across one.
-                    s = s.Replace("target=\"_blank\"", string.Empty);
+                    html = html.Replace("target=\"_blank\"", string.Empty);
                     // Set before NavigateToString so the Navigating event this raises is let through
                     // instead of being sent to the default browser. LoadCompleted clears it.
                     _loading = true;
-                    wbBrowser.NavigateToString(s);
+                    wbBrowser.NavigateToString(html);
                 }
                 else
                 {

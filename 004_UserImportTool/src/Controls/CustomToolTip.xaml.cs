@@ -73,17 +73,16 @@ namespace UserImportTool.Controls
                                          Size targetSize,
                                          Point offset)
         {
-            // Despite its name, gap holds the bottom edge of the working area, the lowest Y at
-            // which the tooltip still fits.
-            int gap = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Bottom;
+            // The bottom edge of the working area, the lowest Y at which the tooltip still fits.
+            int workAreaBottom = System.Windows.Forms.Screen.PrimaryScreen.WorkingArea.Bottom;
 
-            Point MousePosition = this.PointToScreen(Mouse.GetPosition(this));
+            Point mousePosition = this.PointToScreen(Mouse.GetPosition(this));
 
             CustomPopupPlacement placement1;
 
             // The 20px keeps a margin below the tooltip. With a 1040px work area and an 80px
             // popup, it goes below the cursor while the cursor's Y is under 940.
-            if (MousePosition.Y + popupSize.Height + 20 < gap)
+            if (mousePosition.Y + popupSize.Height + 20 < workAreaBottom)
             {
                 placement1 =
                     new CustomPopupPlacement(new Point(-50, 23), PopupPrimaryAxis.Vertical);
@@ -125,7 +124,7 @@ namespace UserImportTool.Controls
             if (obj != null)
             {
                 if (obj.GetType() == type)
-                    yield return (DependencyObject)obj;
+                    yield return obj;
 
                 for (int i = 0; i < VisualTreeHelper.GetChildrenCount(obj); i++)
                     foreach (DependencyObject child in FindInVisualTreeDown(VisualTreeHelper.GetChild(obj, i), type))

@@ -49,7 +49,7 @@ namespace UserImportTool.Controls
             }
             catch (Exception e)
             {
-                ((log4net.ILog)Logger.Log).Error(e);
+                Logger.Log.Error(e);
             }
 
             // Auto size at run time only, so the designer keeps a fixed size to draw with.
@@ -229,7 +229,7 @@ namespace UserImportTool.Controls
         /// </summary>
         public ObservableCollection<UserDataUIObject> GetCurrenuUserObjects()
         {
-            var UserObjects = new ObservableCollection<UserDataUIObject>();
+            var userObjects = new ObservableCollection<UserDataUIObject>();
             // Row 0 holds the header names shown as file properties. Unless the box is checked,
             // data rows start at 1.
             int startIndex = cboExportFirstColumn.IsChecked.Value ? 0 : 1;
@@ -295,10 +295,10 @@ namespace UserImportTool.Controls
                         tempObject.UserDecription = "Undefined User";
                     }
                 }                
-                UserObjects.Add(tempObject);
+                userObjects.Add(tempObject);
             }
 
-            return UserObjects;
+            return userObjects;
         }
 
         private void UserPropertiesList_PreviewMouseLeftButtonDown(object sender, System.Windows.Input.MouseButtonEventArgs e)
@@ -512,7 +512,7 @@ namespace UserImportTool.Controls
 
                 if (_parsedResult.HasFieldNames == true)
                 {
-                    bool EnableMapAll = false;
+                    bool enableMapAll = false;
                     Dictionary<string, int> matchResults = _parsedResult.NameIndexPairs;
 
                     foreach (MappingDataUIObject item in _serverProperties)
@@ -522,7 +522,7 @@ namespace UserImportTool.Controls
                             item.MappedName = item.Description;
                             item.MappedKey = matchResults[item.Description];
 
-                            EnableMapAll = true;
+                            enableMapAll = true;
                         }
                     }
 
@@ -535,7 +535,7 @@ namespace UserImportTool.Controls
                         }
                     }
 
-                    if (EnableMapAll == true)
+                    if (enableMapAll == true)
                     {
                         ClearMap.IsEnabled = true;
                         Updated();
@@ -632,7 +632,7 @@ namespace UserImportTool.Controls
                 int mappedCount = _serverProperties.Count(item => item.MappedKey != null);
                 // The button state is recounted from MappedKey, since other entries may still be
                 // mapped.
-                ClearMap.IsEnabled = mappedCount == 0 ? false : true;
+                ClearMap.IsEnabled = mappedCount != 0;
             }
         }
 
@@ -725,12 +725,12 @@ namespace UserImportTool.Controls
 
         private void SaveMapping_Click(object sender, RoutedEventArgs e)
         {
-            var SaveWin = new SaveMappingWindow(_serverProperties.ToList(), _adMode);
+            var saveWindow = new SaveMappingWindow(_serverProperties.ToList(), _adMode);
 
             _parentWindow = GetVisualParent<Window>(this);
-            SaveWin.Owner = _parentWindow;
-            SaveWin.WindowStartupLocation = WindowStartupLocation.CenterOwner;
-            SaveWin.ShowDialog();
+            saveWindow.Owner = _parentWindow;
+            saveWindow.WindowStartupLocation = WindowStartupLocation.CenterOwner;
+            saveWindow.ShowDialog();
         }
     }
 }

@@ -12,7 +12,7 @@ namespace UserImportTool.Controls
             // Pasted text goes through the same numeric check as typed text, since
             // PreviewTextInput does not see pastes.
             txtBox.AddHandler(System.Windows.DataObject.PastingEvent, new System.Windows.DataObjectPastingEventHandler(DataPasting));
-            txtBox.PreviewTextInput += NumericTextBox_PreviewTextInput;
+            txtBox.PreviewTextInput += txtBox_PreviewTextInput;
         }
         private int _maximum = 100;
         private int _value;
@@ -118,7 +118,7 @@ namespace UserImportTool.Controls
             ValidateText();
         }
 
-        private void NumericTextBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
+        private void txtBox_PreviewTextInput(object sender, TextCompositionEventArgs e)
         {
             e.Handled = !IsTextNumeric(e.Text);
         }

@@ -55,9 +55,9 @@ namespace UserImportTool.Controls
                 // ValidateUser.
                 User.UIControlReference = this;
 
-                Binding descriptionBiding = new Binding("UserDecription");
-                descriptionBiding.Source = User;
-                tbHeader.SetBinding(TextBlock.TextProperty, descriptionBiding);
+                Binding descriptionBinding = new Binding("UserDecription");
+                descriptionBinding.Source = User;
+                tbHeader.SetBinding(TextBlock.TextProperty, descriptionBinding);
 
                 Binding colorBinding = new Binding("TextColor");
                 colorBinding.Source = User;

@@ -81,7 +81,7 @@ namespace UserImportTool.Controls
 
         private void HandleClearingText(KeyEventArgs e)
         {
-            e.Handled = (e.Key == Key.Delete || e.Key == Key.Back) ? true : false;
+            e.Handled = e.Key == Key.Delete || e.Key == Key.Back;
         }
     }
 

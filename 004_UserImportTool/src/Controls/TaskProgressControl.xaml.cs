@@ -33,7 +33,7 @@ namespace UserImportTool.Controls
                     // With no status, the description gets the full width; otherwise it gives up
                     // room for the loading image, its left margin and a scroll bar. Example: 400 -
                     // 16 - 4 - 17 = 363.
-                    tbTaskDestription.Width = (int)Status == (int)TaskProcessStatus.None ? arrangeBounds.Width : arrangeBounds.Width - LoadingImage.Width - tbTaskDestription.Margin.Left - SystemParameters.ScrollWidth;
+                    tbTaskDestription.Width = Status == TaskProcessStatus.None ? arrangeBounds.Width : arrangeBounds.Width - LoadingImage.Width - tbTaskDestription.Margin.Left - SystemParameters.ScrollWidth;
                 }
                 scrollViewer.ScrollToTop();
                 InvalidateVisual();
